@@ -375,7 +375,7 @@ public sealed class BattleHudOverlayForm : Form
         using (Graphics graphics = Graphics.FromImage(bitmap))
             DrawOverlay(graphics);
 
-        nint screenDc = GetDC(nint.Zero);
+        nint screenDc = GetDC(IntPtr.Zero);
         nint memoryDc = CreateCompatibleDC(screenDc);
         // GetHbitmap creates a separate GDI bitmap owned here. It is deleted in the finally block.
         nint bitmapHandle = bitmap.GetHbitmap(Color.FromArgb(0));
@@ -415,7 +415,7 @@ public sealed class BattleHudOverlayForm : Form
             SelectObject(memoryDc, oldBitmap);
             DeleteObject(bitmapHandle);
             DeleteDC(memoryDc);
-            ReleaseDC(nint.Zero, screenDc);
+            ReleaseDC(IntPtr.Zero, screenDc);
         }
     }
 

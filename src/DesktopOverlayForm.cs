@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using DesktopGalleonReborn.Core;
 using DesktopGalleonReborn.Game.Battle;
 using DesktopGalleonReborn.Game.Combat;
-using NAudio.WinMM;
 
 namespace DesktopGalleonReborn;
 

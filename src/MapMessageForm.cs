@@ -21,14 +21,14 @@ public sealed class MapMessageForm : Form
     private readonly bool isTreasureUnlockMessage;
     private bool hoveringCloseButton;
 
-    public MapMessageForm(Screen screen, DesktopOverlayForm? overlayForm = null, string? customMessage = null, string buttonText = "Close")
+    public MapMessageForm(Screen screen, DesktopOverlayForm? overlayForm = null, string? okMessage = null, string okButtonText = "Close", string? message = null)
     {
         targetScreen = screen;
         this.overlayForm = overlayForm;
         Text = "Desktop Galleon Reborn";
         Icon = AppIcon.Load();
-        messageText = customMessage ?? $"Ahoy, {ShipProfile.ShipName}! You must battle\nenemy ships before you can drop anchor\non the islands and unlock secret\ntreasure!";
-        this.buttonText = buttonText;
+        messageText = okMessage ?? message ?? $"Ahoy, {ShipProfile.ShipName}! You must battle\nenemy ships before you can drop anchor\non the islands and unlock secret\ntreasure!";
+        this.buttonText = okButtonText;
         // Treasure messages are recognised only by this phrase in the text, so a custom message
         // must contain it to get the narrower, shrink-to-fit layout.
         isTreasureUnlockMessage = messageText.Contains("has unlocked the treasure on", StringComparison.OrdinalIgnoreCase);

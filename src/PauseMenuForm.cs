@@ -100,11 +100,11 @@ namespace DesktopGalleonReborn
 
         public PauseMenuForm(
             Screen screen,
-            DesktopOverlayForm overlay,
+            DesktopOverlayForm ownerForm,
             BattleWindDirection battleWindDirection)
         {
             targetScreen = screen;
-            overlayForm = overlay;
+            overlayForm = ownerForm;
             string uiAssetFolder = Path.Combine(AppContext.BaseDirectory, "Assets", "Images", "UI");
             string fontAssetFolder = Path.Combine(AppContext.BaseDirectory, "Assets", "Fonts");
             string menuBackgroundPath = Path.Combine(uiAssetFolder, "MAINMENU.PNG");

@@ -47,12 +47,12 @@ namespace DesktopGalleonReborn
 
         public QuitConfirmationForm(
             Screen screen,
-            DesktopOverlayForm overlayForm = null,
-            bool quitEntireApplication = true,
+            DesktopOverlayForm ownerForm = null,
+            bool allowRelaunch = true,
             string? message = null)
         {
-            this.overlayForm = overlayForm;
-            this.quitEntireApplication = quitEntireApplication;
+            this.overlayForm = ownerForm;
+            this.quitEntireApplication = allowRelaunch;
             // An empty or whitespace-only message falls back to the default prompt, so the dialog
             // never shows a blank body.
             this.confirmationMessage = string.IsNullOrWhiteSpace(message)

@@ -52,7 +52,7 @@ public class TreasurePopupForm : Form
         Screen screen,
         string islandName,
         DesktopOverlayForm? overlayForm = null,
-        bool treasureUnlocked = true)
+        bool allowDownload = true)
     {
         uiRoot = Path.Combine(
             AppContext.BaseDirectory,
@@ -62,7 +62,7 @@ public class TreasurePopupForm : Form
 
         this.overlayForm = overlayForm;
         this.islandName = islandName;
-        this.treasureUnlocked = treasureUnlocked;
+        this.treasureUnlocked = allowDownload;
         Text = "Desktop Galleon Reborn";
         Icon = AppIcon.Load();
         DoubleBuffered = true;

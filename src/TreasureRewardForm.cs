@@ -38,8 +38,8 @@ public sealed class TreasureRewardForm : Form
         string imageFileName = reward switch
         {
             TreasureReward.PortRoyal => "PORTROYAL-TREASURE.PNG",
-            TreasureReward.Tortuga => "DELFUEGO-TREASURE.PNG",
-            TreasureReward.DelFuego => "TORTUGA-TREASURE.PNG",
+            TreasureReward.Tortuga => "TORTUGA-TREASURE.PNG",
+            TreasureReward.DelFuego => "DELFUEGO-TREASURE.PNG",
             _ => throw new ArgumentOutOfRangeException(nameof(reward))
         };
 

@@ -630,16 +630,19 @@ namespace DesktopGalleonReborn.Game.Battle
 
         /// <summary>
         /// Moves the ship out of overlap along the normal and replaces most of its velocity with a
-        /// bounce along that normal, keeping a quarter of the old velocity.
+        /// bounce along that normal, keeping a quarter of the old velocity. randomPushStrength adds
+        /// a random 0..strength to the bounce.
         /// </summary>
         public void PushAwayFrom(
             float normalX,
             float normalY,
             float separation,
-            float bounceSpeed)
+            float bounceSpeed = 0.0f,
+            float randomPushStrength = 0.0f)
         {
             x += normalX * separation;
             y += normalY * separation;
+            bounceSpeed += (float)random.NextDouble() * randomPushStrength;
 
             velocityX = (velocityX * 0.25f) + (normalX * bounceSpeed);
             velocityY = (velocityY * 0.25f) + (normalY * bounceSpeed);

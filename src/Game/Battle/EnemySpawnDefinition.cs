@@ -16,12 +16,13 @@ namespace DesktopGalleonReborn.Game.Battle
         public float PreviousEnemyHullThreshold { get; }
 
         public EnemySpawnDefinition(
-            EnemyShip.EnemyShipType shipType,
+            EnemyShip.EnemyShipType enemyType,
             EnemySailColor sailColor,
             EnemySpawnCondition spawnCondition,
-            float previousEnemyHullThreshold = 0.25f)
+            float previousEnemyHullThreshold = 0.25f,
+            float spawnDelaySeconds = 0.0f)
         {
-            ShipType = shipType;
+            ShipType = enemyType;
             SailColor = sailColor;
             SpawnCondition = spawnCondition;
             PreviousEnemyHullThreshold = Math.Clamp(

@@ -1,0 +1,2 @@
+/* placeholder */
+int GetAsyncKeyState(int vk) { return 0; }
