@@ -12,8 +12,19 @@ internal static class Program
         // The initially-owned named mutex lets only the first process run; it is held until Main
         // returns, so a second launch exits at once.
         using var singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out bool isFirstInstance);
+        // Mono's named mutex is not shared between processes, so the first process also locks a
+        // file in the user's application-data folder; the lock is held until Main returns as well.
+        string lockFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "DesktopGalleonReborn");
+        Directory.CreateDirectory(lockFolder);
+        using var singleInstanceFile = new FileStream(
+            Path.Combine(lockFolder, "instance.lock"),
+            FileMode.OpenOrCreate,
+            FileAccess.ReadWrite,
+            FileShare.ReadWrite);
 
-        if (!isFirstInstance)
+        if (!isFirstInstance || !TryLock(singleInstanceFile))
         {
             return;
         }
@@ -36,6 +47,19 @@ internal static class Program
             // Stop runs even if the form loop throws, so the guard started above never outlives
             // the app.
             GameplayInputGuard.Stop();
+        }
+    }
+
+    private static bool TryLock(FileStream file)
+    {
+        try
+        {
+            file.Lock(0, 1);
+            return true;
+        }
+        catch (IOException)
+        {
+            return false;
         }
     }
 }
