@@ -10,6 +10,8 @@ public static class GameplayInputGuard
 
     private static bool textEntryActive;
 
+    private static bool noActiveFormOnLastTick;
+
     /// <summary>
     /// Whether the game was selected when the text entry began, so ending it can give the
     /// selection back.
@@ -40,13 +42,20 @@ public static class GameplayInputGuard
 
     private static void OnFocusTimerTick(object? sender, EventArgs e)
     {
-        // No active form of this program means another application has the focus.
+        bool noActiveForm = Form.ActiveForm is null;
+
+        // No active form of this program on two ticks in a row means another application has the
+        // focus. Under X11 the focus passes from one of the program's forms to the next a moment
+        // after one hides, so a single tick without an active form is only that hand-over.
         if (DesktopInteractionState.GameSelected &&
             !textEntryActive &&
-            Form.ActiveForm is null)
+            noActiveForm &&
+            noActiveFormOnLastTick)
         {
             DesktopInteractionState.SelectDesktop();
         }
+
+        noActiveFormOnLastTick = noActiveForm;
     }
 
     public static void BeginTextEntry()
