@@ -1038,22 +1038,22 @@ namespace DesktopGalleonReborn
                         + body;
 
                     Process.Start(
-                        new ProcessStartInfo
+                        ForSystemOpener(new ProcessStartInfo
                         {
                             FileName = mailto,
                             UseShellExecute = true
-                        });
+                        }));
                 }
 
                 if (slot == 2)
                 {
                     Process.Start(
-                        new ProcessStartInfo
+                        ForSystemOpener(new ProcessStartInfo
                         {
                             FileName =
                                 "https://www.tlopo.com",
                             UseShellExecute = true
-                        });
+                        }));
                 }
 
                 if (slot == 3)
@@ -1128,6 +1128,22 @@ namespace DesktopGalleonReborn
                     return;
                 }
             }
+        }
+
+        /// <summary>
+        /// Mono cannot shell-execute a URI on Linux, so there the URI is handed to xdg-open, the
+        /// system's URL opener.
+        /// </summary>
+        internal static ProcessStartInfo ForSystemOpener(ProcessStartInfo startInfo)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                startInfo.Arguments = "\"" + startInfo.FileName + "\"";
+                startInfo.FileName = "xdg-open";
+                startInfo.UseShellExecute = false;
+            }
+
+            return startInfo;
         }
 
         private void OpenHelpPopup(HelpPopupForm.HelpPopupMode mode)

@@ -655,11 +655,11 @@ public class DesktopOverlayForm : Form
         var onlineItem = new ToolStripMenuItem("Pirates Online");
         onlineItem.Click += (_, _) =>
         {
-            Process.Start(new ProcessStartInfo
+            Process.Start(DesktopMenuForm.ForSystemOpener(new ProcessStartInfo
             {
                 FileName = "https://tlopo.com",
                 UseShellExecute = true
-            });
+            }));
         };
 
         var exitItem = new ToolStripMenuItem("Exit Desktop Galleon");
@@ -716,11 +716,11 @@ public class DesktopOverlayForm : Form
             shipContextMenu.Items.Add(new ToolStripMenuItem("About", null, (_, _) => ShowAboutForm()));
             shipContextMenu.Items.Add(new ToolStripMenuItem("Pirates Online", null, (_, _) =>
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                System.Diagnostics.Process.Start(DesktopMenuForm.ForSystemOpener(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "https://tlopo.com",
                     UseShellExecute = true
-                });
+                }));
             }));
             return;
         }
@@ -1345,10 +1345,10 @@ public class DesktopOverlayForm : Form
 
         draggingShip = false;
 
-        // Release velocity points opposite to the last mouse movement, scaled to 45 percent and
-        // capped at MaxSpeed.
-        velocityX = -dragVelocityX * DragReleaseMultiplier;
-        velocityY = -dragVelocityY * DragReleaseMultiplier;
+        // Release velocity follows the last mouse movement, so the ship is thrown the way it was
+        // moved, scaled to 45 percent and capped at MaxSpeed.
+        velocityX = dragVelocityX * DragReleaseMultiplier;
+        velocityY = dragVelocityY * DragReleaseMultiplier;
 
         ClampVelocity();
     }

@@ -21,6 +21,16 @@ internal static class FormDriver
     public static void Click(Control control, Rectangle area, MouseButtons button = MouseButtons.Left) =>
         Click(control, area.X + area.Width / 2, area.Y + area.Height / 2, button);
 
+    /// <summary>
+    /// Presses the left button at one point, moves to another and lets go there.
+    /// </summary>
+    public static void Drag(Control control, Point from, Point to)
+    {
+        Invoke(control, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
+        Invoke(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
+        Invoke(control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
+    }
+
     public static void Key(Control control, Keys key)
     {
         Invoke(control, "OnKeyDown", new KeyEventArgs(key));
@@ -71,6 +81,14 @@ internal static class FormDriver
 
     public static void Set(object target, string fieldName, object? value) =>
         Field(target.GetType(), fieldName).SetValue(target, value);
+
+    /// <summary>
+    /// A form's own hit rectangle, read from its private property.
+    /// </summary>
+    public static Rectangle Area(object target, string propertyName) =>
+        (Rectangle)target.GetType()
+            .GetProperty(propertyName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!
+            .GetValue(target)!;
 
     public static object? Call(object target, string methodName, params object?[] arguments) =>
         target.GetType()
