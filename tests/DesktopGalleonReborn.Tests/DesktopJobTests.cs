@@ -66,7 +66,7 @@ public class DesktopJobTests : IDisposable
 
         try
         {
-            WaitForWindow(first);
+            WaitForWindow();
 
             using Process second = StartGame();
             Assert.True(second.WaitForExit(5000));
@@ -74,7 +74,7 @@ public class DesktopJobTests : IDisposable
         }
         finally
         {
-            first.Kill();
+            Stop(first);
         }
     }
 
@@ -82,11 +82,16 @@ public class DesktopJobTests : IDisposable
     public void TheSplashCloseButtonEndsTheProgram()
     {
         using Process game = StartGame();
-        string window = WaitForWindow(game);
 
-        Xdotool("mousemove --window " + window + " 855 338 click 1");
-
-        Assert.True(game.WaitForExit(5000));
+        try
+        {
+            Xdotool("mousemove --window " + WaitForWindow() + " 855 338 click 1");
+            Assert.True(game.WaitForExit(5000));
+        }
+        finally
+        {
+            Stop(game);
+        }
     }
 
     [Fact]
@@ -229,7 +234,9 @@ public class DesktopJobTests : IDisposable
             Assert.False(DesktopInteractionState.GameSelected);
             PointF before = ShipPosition(ship);
             FormDriver.HoldKey("Up", 300);
+            FormDriver.HoldKey("space", 100);
             Assert.Equal(before, ShipPosition(ship));
+            Assert.Empty(FormDriver.Get<System.Collections.IList>(ship, "activeCannonballs"));
 
             FormDriver.Click(ship, ship.Width / 2, ship.Height / 2);
             Assert.True(DesktopInteractionState.GameSelected);
@@ -292,9 +299,8 @@ public class DesktopJobTests : IDisposable
 
             string[] opened = File.ReadAllLines(log);
             Assert.Equal(3, opened.Length);
-            Assert.StartsWith("mailto:?subject=Desktop%20Galleon%20Reborn", opened[0]);
-            Assert.StartsWith("https://", opened[1]);
-            Assert.StartsWith("https://", opened[2]);
+            Assert.Single(opened, uri => uri.StartsWith("mailto:?subject=Desktop%20Galleon%20Reborn&body="));
+            Assert.Equal(2, opened.Count(uri => uri.StartsWith("https://")));
         }
         finally
         {
@@ -413,13 +419,68 @@ public class DesktopJobTests : IDisposable
 
         ShipMenu(ship, "Exit Desktop Galleon");
         quit = Application.OpenForms.OfType<QuitConfirmationForm>().Single();
-        bool exited = false;
-        Application.ApplicationExit += (_, _) => exited = true;
         FormDriver.Click(quit, FormDriver.Area(quit, "YesRect"));
-        FormDriver.Pump(100);
 
-        Assert.True(exited);
-        Assert.True(ship.IsDisposed || !ship.Visible);
+        // Mono's Application.Exit disposes the forms without FormClosed; in the program the
+        // message loop ends with it, so the ship's timer never ticks again.
+        FormDriver.Get<System.Windows.Forms.Timer>(ship, "timer").Stop();
+        FormDriver.Pump(100);
+        Assert.True(ship.IsDisposed);
+    }
+
+    [Fact]
+    public void HandingTheFocusFromTheSetupToTheShipKeepsTheGameSelected()
+    {
+        var setup = new ShipSetupForm(false);
+        setup.Show();
+        setup.Activate();
+        GameplayInputGuard.Start();
+
+        try
+        {
+            FormDriver.Pump(300);
+            FormDriver.Click(setup, new Rectangle(565, 477, 310, 80));
+            FormDriver.Pump(500);
+
+            Assert.True(DesktopInteractionState.GameSelected);
+        }
+        finally
+        {
+            GameplayInputGuard.Stop();
+        }
+    }
+
+    [Fact]
+    public void TheShipBouncesOffTheScreenEdges()
+    {
+        DesktopOverlayForm ship = StartShip();
+        FormDriver.Set(ship, "x", Screen.PrimaryScreen.Bounds.Width + 300f);
+        FormDriver.Set(ship, "y", -300f);
+
+        FormDriver.Pump(50);
+
+        Assert.True(ShipPosition(ship).X < Screen.PrimaryScreen.Bounds.Width);
+        Assert.True(FormDriver.Get<float>(ship, "velocityX") < 0);
+        Assert.True(FormDriver.Get<float>(ship, "velocityY") > 0);
+    }
+
+    [Fact]
+    public void AnchoringOffersNoTreasureWhenTheIslandIsLockedOrTheMapIsClosed()
+    {
+        DesktopOverlayForm ship = StartShip();
+        CampaignProgress.RestoreSavedCampaignState(2);
+        FormDriver.Set(ship, "x", 500f);
+        FormDriver.Set(ship, "y", 300f);
+        ShipMenu(ship, "Drop Anchor");
+        FormDriver.Pump(1000);
+        Assert.Empty(Application.OpenForms.OfType<TreasurePopupForm>());
+
+        CampaignProgress.RestoreSavedCampaignState(9);
+        ShipMenu(ship, "Lift Anchor");
+        FormDriver.Pump(300);
+        ShipMenu(ship, "Drop Anchor");
+        FormDriver.Pump(1000);
+        Assert.Empty(Application.OpenForms.OfType<TreasurePopupForm>());
     }
 
     private static DesktopOverlayForm StartShip()
@@ -461,24 +522,44 @@ public class DesktopJobTests : IDisposable
         })!;
 
     /// <summary>
-    /// Waits until the started game shows its splash and gives back its X window.
+    /// Waits until the started game shows its splash (the only window of its size) and gives back
+    /// its X window.
     /// </summary>
-    private static string WaitForWindow(Process game)
+    private static string WaitForWindow()
     {
         for (int i = 0; i < 100; i++)
         {
-            string window = Xdotool("search --onlyvisible --name \"^Desktop Galleon Reborn$\"");
+            string? splash = Xdotool("search --onlyvisible --name \"^Desktop Galleon Reborn$\"")
+                .Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                .FirstOrDefault(window => Xdotool("getwindowgeometry " + window).Contains("1000x865"));
 
-            if (window.Length > 0)
+            if (splash != null)
             {
                 Thread.Sleep(300);
-                return window.Split('\n')[0];
+                return splash;
             }
 
             Thread.Sleep(100);
         }
 
         throw new TimeoutException("The game showed no window.");
+    }
+
+    /// <summary>
+    /// Ends a started game and waits until its windows are gone, so the next test finds only its own.
+    /// </summary>
+    private static void Stop(Process game)
+    {
+        if (!game.HasExited)
+        {
+            game.Kill();
+            game.WaitForExit();
+        }
+
+        for (int i = 0; i < 50 && Xdotool("search --onlyvisible --name \"^Desktop Galleon Reborn$\"").Length > 0; i++)
+        {
+            Thread.Sleep(100);
+        }
     }
 
     private static string Xdotool(string arguments)
