@@ -1301,7 +1301,7 @@ public class DesktopOverlayForm : Form
                 mouse.Y - targetScreen.Bounds.Top - (int)y
             );
 
-            lastMousePoint = e.Location;
+            lastMousePoint = mouse;
 
             dragVelocityX = 0;
             dragVelocityY = 0;
@@ -1316,7 +1316,9 @@ public class DesktopOverlayForm : Form
         }
 
         Point currentMouse = PointToScreen(e.Location);
-        Point previousMouse = PointToScreen(lastMousePoint);
+        // The last point is kept in screen coordinates, because the window moves with the ship
+        // between moves.
+        Point previousMouse = lastMousePoint;
 
         // Drag velocity is only the delta since the last MouseMove, so it reflects the final flick
         // and not the whole drag.
@@ -1328,7 +1330,7 @@ public class DesktopOverlayForm : Form
 
         ApplyScreenBounce();
 
-        lastMousePoint = e.Location;
+        lastMousePoint = currentMouse;
     }
 
     private void OnMouseUp(object? sender, MouseEventArgs e)

@@ -179,11 +179,14 @@ public class DesktopJobTests : IDisposable
         PointF before = ShipPosition(ship);
         Point hull = new(ship.Width / 2, ship.Height / 2);
 
-        FormDriver.Drag(ship, hull, new Point(hull.X - 40, hull.Y));
+        // The window follows the ship, so the pointer 20 px further left is again 20 px left of
+        // the hull in the window's own coordinates.
+        Point left = new(hull.X - 20, hull.Y);
+        FormDriver.Drag(ship, hull, left, left);
 
         Assert.True(DesktopInteractionState.GameSelected);
         Assert.Equal(before.X - 40, ShipPosition(ship).X, 0);
-        Assert.True(FormDriver.Get<float>(ship, "velocityX") < 0);
+        Assert.True(FormDriver.Get<float>(ship, "velocityX") < -5);
     }
 
     [Fact]
@@ -272,8 +275,13 @@ public class DesktopJobTests : IDisposable
 
         FormDriver.Click(panel, FormDriver.Area(panel, "SoundRect"));
         Assert.False(SoundManager.SoundEnabled);
+        FormDriver.HoldKey("Up", 200);
+        Assert.False(FormDriver.Get<bool>(ship, "sailingSoundActive"));
+
         FormDriver.Click(panel, FormDriver.Area(panel, "SoundRect"));
         Assert.True(SoundManager.SoundEnabled);
+        FormDriver.HoldKey("Up", 200);
+        Assert.True(FormDriver.Get<bool>(ship, "sailingSoundActive"));
     }
 
     [Fact]
@@ -327,6 +335,20 @@ public class DesktopJobTests : IDisposable
 
         Assert.True(help.IsDisposed);
         Assert.False(ship.IsDesktopUiLocked);
+
+        // Contact Us shows a modal message box; a timer closes it as a click on OK would.
+        bool contactShown = false;
+        using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+        closer.Tick += (_, _) =>
+        {
+            Form? box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.GetType().Name == "MessageBoxForm");
+            contactShown |= box != null;
+            box?.Close();
+        };
+        closer.Start();
+        FormDriver.Click(panel, Slot(panel, 192));
+        closer.Stop();
+        Assert.True(contactShown);
     }
 
     [Fact]
@@ -366,6 +388,17 @@ public class DesktopJobTests : IDisposable
 
         Assert.True(map.IsDisposed);
         Assert.False(panel.IsMapOpen());
+
+        ShipMenu(ship, "Treasure Map");
+        map = Application.OpenForms.OfType<MapForm>().Single(form => !form.IsDisposed);
+        FormDriver.Key(Application.OpenForms.OfType<MapMessageForm>().Single(), Keys.Escape);
+        FormDriver.Key(map, Keys.Escape);
+        Assert.False(panel.IsMapOpen());
+
+        ShipMenu(ship, "Treasure Map");
+        ShipMenu(ship, "Exit Map");
+        Assert.False(panel.IsMapOpen());
+        Assert.False(ship.IsDesktopUiLocked);
     }
 
     [Fact]

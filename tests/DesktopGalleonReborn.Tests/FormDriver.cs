@@ -22,13 +22,21 @@ internal static class FormDriver
         Click(control, area.X + area.Width / 2, area.Y + area.Height / 2, button);
 
     /// <summary>
-    /// Presses the left button at one point, moves to another and lets go there.
+    /// Presses the left button at the first point, moves through the others with the message loop
+    /// running between moves, and lets go at the last. Points are client coordinates.
     /// </summary>
-    public static void Drag(Control control, Point from, Point to)
+    public static void Drag(Control control, params Point[] path)
     {
-        Invoke(control, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
-        Invoke(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
-        Invoke(control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
+        Invoke(control, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, path[0].X, path[0].Y, 0));
+
+        foreach (Point point in path.Skip(1))
+        {
+            Pump(50);
+            Invoke(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, point.X, point.Y, 0));
+        }
+
+        Point last = path[path.Length - 1];
+        Invoke(control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, last.X, last.Y, 0));
     }
 
     public static void Key(Control control, Keys key)
