@@ -1259,13 +1259,14 @@ public class DesktopOverlayForm : Form
     private void OnMouseDown(object? sender, MouseEventArgs e)
     {
         // With the desktop UI locked, right-clicks only close the menu, unless the treasure map is
-        // open.
-        if (e.Button == MouseButtons.Right && desktopUiLocked && !(menuForm?.IsMapOpen() ?? false))
+        // open. The right button is tested as a flag: Mono also reports a left button whose
+        // release it missed because a popup closed on the press.
+        if (e.Button.HasFlag(MouseButtons.Right) && desktopUiLocked && !(menuForm?.IsMapOpen() ?? false))
         {
             shipContextMenu.Close();
             return;
         }
-        if (e.Button == MouseButtons.Right && IsPointOnShip(e.Location))
+        if (e.Button.HasFlag(MouseButtons.Right) && IsPointOnShip(e.Location))
         {
             showHideMenuItem.Text = menuForm != null && !menuForm.IsDisposed && menuForm.Visible
                 ? "Hide Menu"

@@ -484,6 +484,16 @@ public class DesktopJobTests : IDisposable
     }
 
     [Fact]
+    public void TheShipMenuOpensWhenMonoStillReportsALeftButtonFromAClosedPopup()
+    {
+        DesktopOverlayForm ship = StartShip();
+
+        ShipMenu(ship, "Follow Mouse", MouseButtons.Left | MouseButtons.Right);
+
+        Assert.True(FormDriver.Get<bool>(ship, "followMouseEnabled"));
+    }
+
+    [Fact]
     public void TheShipBouncesOffTheScreenEdges()
     {
         DesktopOverlayForm ship = StartShip();
@@ -533,10 +543,11 @@ public class DesktopJobTests : IDisposable
     /// <summary>
     /// Right-clicks the hull and picks an item from the ship's menu.
     /// </summary>
-    private static void ShipMenu(DesktopOverlayForm ship, string item)
+    private static void ShipMenu(DesktopOverlayForm ship, string item, MouseButtons buttons = MouseButtons.Right)
     {
-        FormDriver.Click(ship, ship.Width / 2, ship.Height / 2, MouseButtons.Right);
         var menu = FormDriver.Get<ContextMenuStrip>(ship, "shipContextMenu");
+        menu.Items.Clear();
+        FormDriver.Click(ship, ship.Width / 2, ship.Height / 2, buttons);
         ToolStripItem found = menu.Items.Cast<ToolStripItem>().First(i => i.Text == item);
         menu.Close();
         found.PerformClick();
