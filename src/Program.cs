@@ -50,6 +50,9 @@ internal static class Program
         }
     }
 
+    /// <summary>
+    /// False when another process already holds the lock.
+    /// </summary>
     private static bool TryLock(FileStream file)
     {
         try
