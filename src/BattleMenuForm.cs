@@ -196,8 +196,9 @@ public sealed class BattleMenuForm : Form
     }
 
     /// <summary>
-    /// Each time the menu is activated it would cover the overlay ship. Re-raising the ship on the
-    /// next message keeps the ship on top.
+    /// Each time the menu is activated it would cover the overlay ship. Marking the ship topmost
+    /// again on the next message keeps it on top; it is not raised, because raising a form
+    /// activates it under Mono and the menu would lose its keys (Escape).
     /// </summary>
     private void OnBattleMenuActivated(object? sender, EventArgs e)
     {
@@ -212,7 +213,6 @@ public sealed class BattleMenuForm : Form
         }
 
         overlayForm.TopMost = true;
-        overlayForm.BringToFront();
     }
 
     /// <summary>

@@ -1527,7 +1527,6 @@ namespace DesktopGalleonReborn
                 battleMenuForm.Show();
                 battleMenuForm.BringToFront();
                 battleMenuForm.Activate();
-                KeepShipOnTop();
                 return;
             }
 
@@ -1536,7 +1535,6 @@ namespace DesktopGalleonReborn
             battleMenuForm.FormClosed += OnBattleMenuFormClosed;
 
             battleMenuForm.Show();
-            KeepShipOnTop();
         }
 
         /// <summary>
@@ -1632,7 +1630,6 @@ namespace DesktopGalleonReborn
 
             battleMenuForm.BringToFront();
             battleMenuForm.Activate();
-            KeepShipOnTop();
         }
 
         private void OnBattleMenuFormClosed(object? sender, FormClosedEventArgs e)
