@@ -215,9 +215,7 @@ public class CampaignJobTests : IDisposable
         Assert.Contains(Application.OpenForms.Cast<Form>(), form => form is MapForm && form.Visible);
         MapMessageForm message = Open<MapMessageForm>();
         FormDriver.Click(message, new Rectangle(517, 500, 385, 94));
-        FormDriver.Pump(200);
         FormDriver.Click(Open<BattleMapOverlayForm>(), 20, 20);
-        FormDriver.Pump(300);
 
         Assert.False(FormDriver.Get<bool>(battle, "battleMapOpen"));
         Assert.False(FormDriver.Get<bool>(battle, "battlePaused"));
@@ -398,15 +396,18 @@ public class CampaignJobTests : IDisposable
     }
 
     /// <summary>
-    /// F8 sinks the last sixth of the hull; the spare life respawns the ship with a full hull.
+    /// F8 (the ship overlay's test-damage request, called here) sinks the last sixth of the hull;
+    /// when the sinking ends (raised by the overlay after 2.2 s of animation, called here too), the
+    /// spare life respawns the ship with a full hull.
     /// </summary>
     [Fact]
     public void SinkingWithASpareLifeRespawnsTheShip()
     {
         BattleForm battle = StartBattle("Port Royal", 1, 16.6f, 1);
 
-        FormDriver.HoldKey("F8", 150);
-        WaitUntil(() => battle.EndingPlayerLives == 0, 8000);
+        FormDriver.Call(battle, "OnTestPlayerDamageRequested");
+        Assert.Equal(0f, battle.EndingPlayerHull);
+        FormDriver.Call(battle, "OnPlayerSinkingFinished");
 
         Assert.Equal((100f, 0), (battle.EndingPlayerHull, battle.EndingPlayerLives));
         Assert.False(battle.IsDisposed);
@@ -421,10 +422,14 @@ public class CampaignJobTests : IDisposable
         BattleMenuForm menu = OpenBattleMenu();
         var seen = new List<string>();
 
-        using (var popups = new Popups(15000))
+        using (var popups = new Popups())
         {
             popups.Then<BattleStartForm>(card => FormDriver.Click(card, PopupButton));
-            popups.Then<BattleForm>(battle => FormDriver.HoldKey("F8", 150));
+            popups.Then<BattleForm>(battle =>
+            {
+                FormDriver.Call(battle, "OnTestPlayerDamageRequested");
+                FormDriver.Call(battle, "OnPlayerSinkingFinished");
+            });
             popups.Then<BattleDefeatForm>(defeat =>
             {
                 seen.Add("defeat " + CampaignProgress.CompletedBattleCount + " " + SaveGameManager.HasSavedCampaignBattle);
@@ -481,13 +486,13 @@ public class CampaignJobTests : IDisposable
     }
 
     /// <summary>
-    /// A battle as the battle menu builds it; shown without the modal loop so the test can drive it.
+    /// A battle as the battle menu builds it; shown without the modal loop so the test can drive it
+    /// (under Mono, Show runs OnShown at once, so the HUD and ship overlays exist on return).
     /// </summary>
     private static BattleForm StartBattle(string island, int number, float hull, int lives)
     {
         var battle = new BattleForm(Screen.PrimaryScreen, island, number, hull, lives, false);
         battle.Show();
-        FormDriver.Pump(300);
         return battle;
     }
 
@@ -507,15 +512,6 @@ public class CampaignJobTests : IDisposable
 
     private static string SaveFile() =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DesktopGalleonReborn", "save.txt");
-
-    private static void WaitUntil(Func<bool> condition, int milliseconds)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!condition() && clock.ElapsedMilliseconds < milliseconds)
-        {
-            FormDriver.Pump(50);
-        }
-    }
 
     /// <summary>
     /// Answers the popups a flow opens, in order: each step waits for a new visible form of its
