@@ -54,6 +54,9 @@ public class CampaignJobTests : IDisposable
     {
         BattleMenuForm menu = OpenBattleMenu();
         Assert.True(menu.Visible);
+        // The menu must keep the focus (its Escape is a key event), not hand it to the ship.
+        FormDriver.Pump(500);
+        Assert.Same(menu, Form.ActiveForm);
 
         FormDriver.Click(menu, BackToDesktopButton);
         Assert.False(menu.Visible);
