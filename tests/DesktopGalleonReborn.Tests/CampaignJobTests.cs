@@ -37,16 +37,7 @@ public class CampaignJobTests : IDisposable
 
     public void Dispose()
     {
-        // A disposed form's timers would still tick into the next test, so they are stopped first.
-        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-        {
-            foreach (var field in form.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
-            {
-                (field.GetValue(form) as System.Windows.Forms.Timer)?.Stop();
-            }
-
-            form.Dispose();
-        }
+        FormDriver.DisposeAll();
     }
 
     [Fact]

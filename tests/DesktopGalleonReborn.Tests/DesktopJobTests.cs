@@ -14,10 +14,7 @@ public class DesktopJobTests : IDisposable
 
     public void Dispose()
     {
-        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-        {
-            form.Dispose();
-        }
+        FormDriver.DisposeAll();
     }
 
     [Fact]

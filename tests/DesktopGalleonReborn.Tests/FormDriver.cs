@@ -66,6 +66,29 @@ internal static class FormDriver
         }
     }
 
+    /// <summary>
+    /// Closes and disposes every open form. Closing runs the forms' own clean-up (their timers stop
+    /// in OnFormClosed), and any timer a form still holds is stopped, so no disposed form ticks into
+    /// the next test.
+    /// </summary>
+    public static void DisposeAll()
+    {
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+        {
+            if (!form.IsDisposed)
+            {
+                form.Close();
+            }
+
+            foreach (FieldInfo field in form.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
+            {
+                (field.GetValue(form) as System.Windows.Forms.Timer)?.Stop();
+            }
+
+            form.Dispose();
+        }
+    }
+
     public static T Get<T>(object target, string fieldName) =>
         (T)Field(target.GetType(), fieldName).GetValue(target)!;
 
