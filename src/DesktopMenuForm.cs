@@ -1543,7 +1543,6 @@ namespace DesktopGalleonReborn
                 battleMenuForm.Show();
                 battleMenuForm.BringToFront();
                 battleMenuForm.Activate();
-                KeepShipOnTop();
                 return;
             }
 
@@ -1552,7 +1551,6 @@ namespace DesktopGalleonReborn
             battleMenuForm.FormClosed += OnBattleMenuFormClosed;
 
             battleMenuForm.Show();
-            KeepShipOnTop();
         }
 
         /// <summary>
@@ -1648,7 +1646,6 @@ namespace DesktopGalleonReborn
 
             battleMenuForm.BringToFront();
             battleMenuForm.Activate();
-            KeepShipOnTop();
         }
 
         private void OnBattleMenuFormClosed(object? sender, FormClosedEventArgs e)

@@ -21,12 +21,7 @@ public class DesktopJobTests : IDisposable
 
     public void Dispose()
     {
-        // Closed first, as the program closes them, so their timers stop.
-        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-        {
-            form.Close();
-            form.Dispose();
-        }
+        FormDriver.DisposeAll();
     }
 
     [Fact]
