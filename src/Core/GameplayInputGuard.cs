@@ -11,6 +11,12 @@ public static class GameplayInputGuard
     private static bool textEntryActive;
 
     /// <summary>
+    /// Ticks in a row with no active form. Under X the focus passes between the program's own
+    /// windows through a moment with none, so only a lasting gap means another application.
+    /// </summary>
+    private static int ticksWithoutActiveForm;
+
+    /// <summary>
     /// Whether the game was selected when the text entry began, so ending it can give the
     /// selection back.
     /// </summary>
@@ -40,10 +46,12 @@ public static class GameplayInputGuard
 
     private static void OnFocusTimerTick(object? sender, EventArgs e)
     {
-        // No active form of this program means another application has the focus.
+        ticksWithoutActiveForm = Form.ActiveForm is null ? ticksWithoutActiveForm + 1 : 0;
+
+        // No active form of this program for 300 ms means another application has the focus.
         if (DesktopInteractionState.GameSelected &&
             !textEntryActive &&
-            Form.ActiveForm is null)
+            ticksWithoutActiveForm >= 3)
         {
             DesktopInteractionState.SelectDesktop();
         }
