@@ -1095,7 +1095,9 @@ public sealed class BattleShipOverlayForm : Form
             DesktopInteractionState.SelectGame();
             return;
         }
-        if (e.Button != MouseButtons.Right)
+        // Under Mono a left button whose release went to a window that closed on the press (the
+        // battle's start card) stays in e.Button, so the right button is tested as a flag.
+        if ((e.Button & MouseButtons.Right) == 0)
         {
             return;
         }
