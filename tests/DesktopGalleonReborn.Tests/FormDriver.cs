@@ -53,17 +53,22 @@ internal static class FormDriver
     }
 
     /// <summary>
-    /// Runs the WinForms message loop, so timers tick, for the given time.
+    /// Runs the WinForms message loop, so timers tick, for the given time. Mono's DoEvents returns
+    /// only once no message is left, which never happens while a battle's timers run behind, so a
+    /// message loop is run and ended by a timer.
     /// </summary>
     public static void Pump(int milliseconds)
     {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
+        using var loop = new ApplicationContext();
+        using var stop = new System.Windows.Forms.Timer { Interval = Math.Max(1, milliseconds) };
 
-        while (clock.ElapsedMilliseconds < milliseconds)
+        stop.Tick += (_, _) =>
         {
-            Application.DoEvents();
-            Thread.Sleep(5);
-        }
+            stop.Stop();
+            loop.ExitThread();
+        };
+        stop.Start();
+        Application.Run(loop);
     }
 
     public static T Get<T>(object target, string fieldName) =>
