@@ -21,6 +21,19 @@ internal static class FormDriver
     public static void Click(Control control, Rectangle area, MouseButtons button = MouseButtons.Left) =>
         Click(control, area.X + area.Width / 2, area.Y + area.Height / 2, button);
 
+    /// <summary>
+    /// Presses the left button at one client point and releases it at another, with the cursor
+    /// moved there, as a drag that follows Cursor.Position sees it.
+    /// </summary>
+    public static void Drag(Control control, Point from, Point to)
+    {
+        Invoke(control, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
+        Point screenTo = control.PointToScreen(to);
+        Cursor.Position = screenTo;
+        Invoke(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
+        Invoke(control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
+    }
+
     public static void Key(Control control, Keys key)
     {
         Invoke(control, "OnKeyDown", new KeyEventArgs(key));
