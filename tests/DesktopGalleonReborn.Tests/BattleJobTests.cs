@@ -10,9 +10,9 @@ namespace DesktopGalleonReborn.Tests;
 /// </summary>
 public class BattleJobTests : IDisposable
 {
-    private readonly BattleForm battle;
-    private readonly BattleShip ship;
-    private readonly BattleShipOverlayForm shipOverlay;
+    private BattleForm battle = null!;
+    private BattleShip ship = null!;
+    private BattleShipOverlayForm shipOverlay = null!;
 
     public BattleJobTests()
     {
@@ -20,8 +20,14 @@ public class BattleJobTests : IDisposable
         SaveGameManager.Load();
         SaveGameManager.StartNewCampaign();
         DesktopInteractionState.SelectGame();
+    }
 
-        battle = new BattleForm(Screen.PrimaryScreen, "Port Royal", 1, 100.0f, 2, false);
+    /// <summary>
+    /// Opens a campaign battle as the battle menu does, with full hull and two spare lives.
+    /// </summary>
+    private void StartBattle(int battleNumber = 1)
+    {
+        battle = new BattleForm(Screen.PrimaryScreen, "Port Royal", battleNumber, 100.0f, 2, false);
         battle.Show();
         FormDriver.Pump(200);
 
@@ -80,12 +86,29 @@ public class BattleJobTests : IDisposable
         Enemies.ForEach(enemy => enemy.Overlay.SetMovementPaused(true));
     }
 
+    /// <summary>
+    /// Drops a pickup of one kind where the battle's drop would put it.
+    /// </summary>
+    private BattlePowerUp Drop(BattlePowerUpType type)
+    {
+        FormDriver.Call(battle, "SpawnPowerUp", type);
+        List<BattlePowerUp> powerUps = FormDriver.Get<List<BattlePowerUp>>(battle, "activePowerUps");
+        return powerUps[powerUps.Count - 1];
+    }
+
+    private void SailOver(BattlePowerUp powerUp)
+    {
+        PlaceShip(powerUp.Position);
+        Assert.True(PumpUntil(() => !FormDriver.Get<List<BattlePowerUp>>(battle, "activePowerUps").Contains(powerUp)));
+    }
+
     private static float Distance(PointF a, PointF b) =>
         MathF.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
 
     [Fact]
     public void SailingFollowsTheMouseOrTheArrowsAndIsSlowedAgainstTheWind()
     {
+        StartBattle();
         PointF centre = ship.Position;
         var target = new Point((int)centre.X - 150, (int)centre.Y - 400);
         ship.SetBattleWindDirection(BattleWindDirection.North);
@@ -113,6 +136,7 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void SpaceFiresAtTheNearestEnemyWhichSinksAndTheNextOneComes()
     {
+        StartBattle();
         ActiveEnemy first = WaitForEnemy();
         first.Ship.TakeDamage(first.Ship.MaximumHull - 10.0f);
         PlaceShip(new PointF(first.Ship.Position.X - 130.0f, first.Ship.Position.Y));
@@ -130,6 +154,7 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void HoldingEitherCtrlDrainsTheBoostMeterWhichRefillsOnRelease()
     {
+        StartBattle();
         FormDriver.HoldKey("105", 500);
         float drained = Session.WindBoostPercent;
         Assert.InRange(drained, 0.5f, 0.99f);
@@ -144,21 +169,10 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void EveryPickupAppearsFadesInAndWorksWhenSailedOver()
     {
+        StartBattle();
         HoldEnemiesStill();
         var powerUps = FormDriver.Get<List<BattlePowerUp>>(battle, "activePowerUps");
         var overlays = FormDriver.Get<Dictionary<BattlePowerUp, BattlePowerUpOverlayForm>>(battle, "powerUpOverlays");
-
-        BattlePowerUp Drop(BattlePowerUpType type)
-        {
-            FormDriver.Call(battle, "SpawnPowerUp", type);
-            return powerUps[powerUps.Count - 1];
-        }
-
-        void SailOver(BattlePowerUp powerUp)
-        {
-            PlaceShip(powerUp.Position);
-            Assert.True(PumpUntil(() => !powerUps.Contains(powerUp)));
-        }
 
         BattlePowerUp gold = Drop(BattlePowerUpType.Gold);
         BattlePowerUpOverlayForm overlay = overlays[gold];
@@ -229,6 +243,7 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void BarrelsHitTheShipOrAreShotAndStormCloudsSlowIt()
     {
+        StartBattle();
         HoldEnemiesStill();
         var obstacles = FormDriver.Get<List<BattleObstacle>>(battle, "activeObstacles");
 
@@ -262,8 +277,14 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void TheAnchorFromTheShipMenuHoldsTheShipUntilLifted()
     {
+        StartBattle();
         ClickShipMenu("followMouseItem");
         Cursor.Position = new Point(100, 100);
+
+        // A right-click on the hull, with the left button Mono still reports after the start card.
+        var hull = new Point((int)ship.Position.X - shipOverlay.Left, (int)ship.Position.Y - shipOverlay.Top);
+        FormDriver.Click(shipOverlay, hull.X, hull.Y, MouseButtons.Right | MouseButtons.Left);
+        Assert.True(FormDriver.Get<ContextMenuStrip>(shipOverlay, "shipMenu").Visible);
         ClickShipMenu("anchorItem");
         PointF anchored = ship.Position;
         FormDriver.Pump(400);
@@ -278,6 +299,7 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void TheHudCanBeDraggedHiddenAndShownFromTheShipMenu()
     {
+        StartBattle();
         var hud = FormDriver.Get<BattleHudOverlayForm>(battle, "battleHudOverlayForm");
         Point start = hud.Location;
 
@@ -296,8 +318,122 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void F8DamagesThePlayersShip()
     {
+        StartBattle();
         FormDriver.HoldKey("F8", 150);
 
         Assert.Equal(100.0f - 16.666666f, Session.PlayerHull, 3);
+    }
+
+    [Fact]
+    public void TheFocusGuardDeselectsOnlyWhenNoFormOfTheGameStaysActive()
+    {
+        GameplayInputGuard.Start();
+
+        try
+        {
+            FormDriver.Pump(150);
+            Assert.True(DesktopInteractionState.GameSelected);
+            Assert.True(PumpUntil(() => !DesktopInteractionState.GameSelected));
+        }
+        finally
+        {
+            GameplayInputGuard.Stop();
+        }
+    }
+
+    [Fact]
+    public void WindSlowsOnlyHeadingsMoreThan115DegreesOffItMostStraightIntoIt()
+    {
+        Assert.Equal(1.0f, BattleWindSystem.GetMovementMultiplier(115.0f, BattleWindDirection.North));
+        Assert.Equal(1.0f, BattleWindSystem.GetMovementMultiplier(350.0f, BattleWindDirection.NorthWest));
+        Assert.Equal(0.805f, BattleWindSystem.GetMovementMultiplier(147.5f, BattleWindDirection.North), 3);
+        Assert.Equal(0.22f, BattleWindSystem.GetMovementMultiplier(0.0f, BattleWindDirection.South), 3);
+        Assert.Equal(0.22f, BattleWindSystem.GetMovementMultiplier(-45.0f, BattleWindDirection.SouthEast), 3);
+    }
+
+    [Fact]
+    public void APickupFadesInFlashesFadesOutAndExpiresUnlessCollected()
+    {
+        using var powerUp = new BattlePowerUp(BattlePowerUpType.Gold, new PointF(500, 500));
+        var seen = new List<byte>();
+
+        void Advance(float seconds)
+        {
+            for (float t = 0; t < seconds; t += 0.033f)
+            {
+                powerUp.UpdateHover(0.033f);
+                seen.Add(powerUp.Opacity);
+            }
+        }
+
+        Assert.Equal(0, powerUp.Opacity);
+        Advance(0.75f);
+        Assert.InRange(powerUp.Opacity, 120, 135);
+        Advance(9.0f);
+        Assert.Equal(255, powerUp.Opacity);
+        seen.Clear();
+        Advance(1.6f);
+        Assert.Contains((byte)51, seen);
+        Assert.Contains((byte)255, seen);
+        Advance(2.4f);
+        Assert.InRange(powerUp.Opacity, 110, 145);
+        Assert.False(powerUp.IsExpired);
+        Advance(1.4f);
+        Assert.True(powerUp.IsExpired);
+
+        using var collected = new BattlePowerUp(BattlePowerUpType.Life, new PointF(500, 500));
+        collected.Collect();
+        collected.UpdateHover(20.0f);
+        Assert.False(collected.IsExpired);
+    }
+
+    [Fact]
+    public void AShieldChargeTakesABarrelHitInsteadOfTheHull()
+    {
+        StartBattle();
+        HoldEnemiesStill();
+        var obstacles = FormDriver.Get<List<BattleObstacle>>(battle, "activeObstacles");
+        SailOver(Drop(BattlePowerUpType.Defense1));
+
+        foreach (float hull in new[] { 100.0f, 50.0f })
+        {
+            FormDriver.Call(battle, "SpawnRandomBarrel");
+            BattleObstacle barrel = obstacles.Single();
+            PlaceShip(barrel.Position);
+            Assert.True(PumpUntil(() => barrel.IsDestroyed));
+            Assert.Equal(hull, Session.PlayerHull, 3);
+            Assert.Equal(0, FormDriver.Get<int>(battle, "playerDefenseCharges"));
+        }
+    }
+
+    [Fact]
+    public void ACannonPickupLastsTwoVolleysThenTheCannonsAreRegularAgain()
+    {
+        StartBattle();
+        HoldEnemiesStill();
+        SailOver(Drop(BattlePowerUpType.DoubleDamage));
+
+        FormDriver.HoldKey("space", 150);
+        Assert.All(shipOverlay.ActiveCannonballs, ball => Assert.Equal(PlayerCannonAmmoType.Double, ball.AmmoType));
+        Assert.True(PumpUntil(() => Session.CannonsReady));
+        FormDriver.HoldKey("space", 150);
+
+        Assert.Equal(PlayerCannonAmmoType.Regular, FormDriver.Get<PlayerCannonAmmoType>(shipOverlay, "playerAmmoType"));
+        Assert.False(FormDriver.Get<bool>(shipOverlay, "doubleCannonReloadActive"));
+    }
+
+    [Fact]
+    public void AnEnemyWaitingForALowHullComesWhileThePreviousOneStillSails()
+    {
+        StartBattle(3);
+        ActiveEnemy first = WaitForEnemy();
+        FormDriver.Pump(300);
+        Assert.Single(Enemies);
+
+        first.Ship.TakeDamage(first.Ship.MaximumHull * 0.8f);
+        ActiveEnemy second = WaitForEnemy(first.Ship);
+
+        Assert.Equal(EnemySpawnCondition.PreviousEnemyLowHull, second.Definition.SpawnCondition);
+        Assert.Contains(first, Enemies);
     }
 }
