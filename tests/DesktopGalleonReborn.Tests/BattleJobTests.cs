@@ -37,8 +37,14 @@ public class BattleJobTests : IDisposable
 
     public void Dispose()
     {
+        // Closed first, as the program closes them, so their FormClosed handlers stop their timers.
         foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
         {
+            if (!form.IsDisposed)
+            {
+                form.Close();
+            }
+
             form.Dispose();
         }
     }
@@ -78,12 +84,14 @@ public class BattleJobTests : IDisposable
     }
 
     /// <summary>
-    /// Stops the enemies, so their shots cannot change the hull a test reads.
+    /// Stops the enemies and pushes them off the field, so neither their shots nor a barrel drifting
+    /// into them can change what a test reads.
     /// </summary>
     private void HoldEnemiesStill()
     {
         WaitForEnemy();
         Enemies.ForEach(enemy => enemy.Overlay.SetMovementPaused(true));
+        Enemies.ForEach(enemy => enemy.Ship.PushAwayFrom(0f, 1f, 3000f));
     }
 
     /// <summary>

@@ -14,8 +14,14 @@ public class DesktopJobTests : IDisposable
 
     public void Dispose()
     {
+        // Closed first, as the program closes them, so their FormClosed handlers stop their timers.
         foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
         {
+            if (!form.IsDisposed)
+            {
+                form.Close();
+            }
+
             form.Dispose();
         }
     }
