@@ -173,6 +173,7 @@ public sealed class BattleShipOverlayForm : Form
     private void ConnectEvents()
     {
         MouseDown += OnShipOverlayMouseDown;
+        shipMenu.Closing += OnShipMenuClosing;
         showHideHudItem.Click += OnShowHideHudClicked;
         treasureMapItem.Click += OnTreasureMapClicked;
         anchorItem.Click += OnAnchorClicked;
@@ -1103,6 +1104,17 @@ public sealed class BattleShipOverlayForm : Form
         }
         RefreshShipMenu();
         shipMenu.Show(this, e.Location);
+    }
+    /// <summary>
+    /// Under X the focus reaches this window only after the right-click has opened the menu; that
+    /// focus change is the click's own, so it must not close the menu.
+    /// </summary>
+    private void OnShipMenuClosing(object? sender, ToolStripDropDownClosingEventArgs e)
+    {
+        if (e.CloseReason == ToolStripDropDownCloseReason.AppFocusChange && ActiveForm == this)
+        {
+            e.Cancel = true;
+        }
     }
     private void RefreshShipMenu()
     {
