@@ -173,6 +173,7 @@ public sealed class BattleShipOverlayForm : Form
     private void ConnectEvents()
     {
         MouseDown += OnShipOverlayMouseDown;
+        shipMenu.Closing += OnShipMenuClosing;
         showHideHudItem.Click += OnShowHideHudClicked;
         treasureMapItem.Click += OnTreasureMapClicked;
         anchorItem.Click += OnAnchorClicked;
@@ -1095,12 +1096,25 @@ public sealed class BattleShipOverlayForm : Form
             DesktopInteractionState.SelectGame();
             return;
         }
-        if (e.Button != MouseButtons.Right)
+        // Under Mono a left button whose release went to a window that closed on the press (the
+        // battle's start card) stays in e.Button, so the right button is tested as a flag.
+        if ((e.Button & MouseButtons.Right) == 0)
         {
             return;
         }
         RefreshShipMenu();
         shipMenu.Show(this, e.Location);
+    }
+    /// <summary>
+    /// Under X the focus reaches this window only after the right-click has opened the menu; that
+    /// focus change is the click's own, so it must not close the menu.
+    /// </summary>
+    private void OnShipMenuClosing(object? sender, ToolStripDropDownClosingEventArgs e)
+    {
+        if (e.CloseReason == ToolStripDropDownCloseReason.AppFocusChange && ActiveForm == this)
+        {
+            e.Cancel = true;
+        }
     }
     private void RefreshShipMenu()
     {

@@ -10,7 +10,11 @@ public static class GameplayInputGuard
 
     private static bool textEntryActive;
 
-    private static bool noActiveFormOnLastTick;
+    /// <summary>
+    /// Ticks in a row with no active form. Under X the focus passes between the program's own
+    /// windows through a moment with none, so only a lasting gap means another application.
+    /// </summary>
+    private static int ticksWithoutActiveForm;
 
     /// <summary>
     /// Whether the game was selected when the text entry began, so ending it can give the
@@ -42,20 +46,15 @@ public static class GameplayInputGuard
 
     private static void OnFocusTimerTick(object? sender, EventArgs e)
     {
-        bool noActiveForm = Form.ActiveForm is null;
+        ticksWithoutActiveForm = Form.ActiveForm is null ? ticksWithoutActiveForm + 1 : 0;
 
-        // No active form of this program on two ticks in a row means another application has the
-        // focus. Under X11 the focus passes from one of the program's forms to the next a moment
-        // after one hides, so a single tick without an active form is only that hand-over.
+        // No active form of this program for 300 ms means another application has the focus.
         if (DesktopInteractionState.GameSelected &&
             !textEntryActive &&
-            noActiveForm &&
-            noActiveFormOnLastTick)
+            ticksWithoutActiveForm >= 3)
         {
             DesktopInteractionState.SelectDesktop();
         }
-
-        noActiveFormOnLastTick = noActiveForm;
     }
 
     public static void BeginTextEntry()

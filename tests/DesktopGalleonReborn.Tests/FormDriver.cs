@@ -23,7 +23,8 @@ internal static class FormDriver
 
     /// <summary>
     /// Presses the left button at the first point, moves through the others with the message loop
-    /// running between moves, and lets go at the last. Points are client coordinates.
+    /// running between moves, and lets go at the last. Points are client coordinates; the cursor
+    /// is moved along, for drags that follow Cursor.Position.
     /// </summary>
     public static void Drag(Control control, params Point[] path)
     {
@@ -32,6 +33,7 @@ internal static class FormDriver
         foreach (Point point in path.Skip(1))
         {
             Pump(50);
+            Cursor.Position = control.PointToScreen(point);
             Invoke(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, point.X, point.Y, 0));
         }
 
@@ -71,17 +73,22 @@ internal static class FormDriver
     }
 
     /// <summary>
-    /// Runs the WinForms message loop, so timers tick, for the given time.
+    /// Runs the WinForms message loop, so timers tick, for the given time. Mono's DoEvents returns
+    /// only once no message is left, which never happens while a battle's timers run behind, so a
+    /// message loop is run and ended by a timer.
     /// </summary>
     public static void Pump(int milliseconds)
     {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
+        using var loop = new ApplicationContext();
+        using var stop = new System.Windows.Forms.Timer { Interval = Math.Max(1, milliseconds) };
 
-        while (clock.ElapsedMilliseconds < milliseconds)
+        stop.Tick += (_, _) =>
         {
-            Application.DoEvents();
-            Thread.Sleep(5);
-        }
+            stop.Stop();
+            loop.ExitThread();
+        };
+        stop.Start();
+        Application.Run(loop);
     }
 
     /// <summary>
