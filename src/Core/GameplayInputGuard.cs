@@ -32,6 +32,7 @@ public static class GameplayInputGuard
             return;
         }
 
+        ticksWithoutActiveForm = 0;
         focusTimer = new Timer { Interval = 100 };
         focusTimer.Tick += OnFocusTimerTick;
         focusTimer.Start();

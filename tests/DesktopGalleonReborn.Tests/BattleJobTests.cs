@@ -335,6 +335,7 @@ public class BattleJobTests : IDisposable
     [Fact]
     public void TheFocusGuardDeselectsOnlyWhenNoFormOfTheGameStaysActive()
     {
+        DesktopInteractionState.SelectGame();
         GameplayInputGuard.Start();
 
         try

@@ -521,8 +521,12 @@ public class DesktopJobTests : IDisposable
         Assert.Empty(Application.OpenForms.OfType<TreasurePopupForm>());
     }
 
+    /// <summary>
+    /// As the set-up's DONE starts it: the game selected, then the ship.
+    /// </summary>
     private static DesktopOverlayForm StartShip()
     {
+        GameplayInputGuard.BeginSelectedGameplay();
         var ship = new DesktopOverlayForm(Screen.PrimaryScreen);
         ship.Show();
         FormDriver.Pump(50);
