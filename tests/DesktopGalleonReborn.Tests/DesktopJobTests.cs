@@ -161,7 +161,12 @@ public class DesktopJobTests : IDisposable
         PointF before = ShipPosition(ship);
 
         ShipMenu(ship, "Auto Ship");
-        FormDriver.Pump(600);
+
+        // The ship may first have to turn toward its random target.
+        for (int i = 0; i < 40 && Distance(ShipPosition(ship), before) <= 20; i++)
+        {
+            FormDriver.Pump(100);
+        }
 
         Assert.True(Distance(ShipPosition(ship), before) > 20);
     }
