@@ -179,10 +179,7 @@ public class DesktopJobTests : IDisposable
         PointF before = ShipPosition(ship);
         Point hull = new(ship.Width / 2, ship.Height / 2);
 
-        // The window follows the ship, so the pointer 20 px further left is again 20 px left of
-        // the hull in the window's own coordinates.
-        Point left = new(hull.X - 20, hull.Y);
-        FormDriver.Drag(ship, hull, left, left);
+        FormDriver.Drag(ship, hull, new Point(hull.X - 20, hull.Y), new Point(hull.X - 40, hull.Y));
 
         Assert.True(DesktopInteractionState.GameSelected);
         Assert.Equal(before.X - 40, ShipPosition(ship).X, 0);

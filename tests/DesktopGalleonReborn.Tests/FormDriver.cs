@@ -23,22 +23,25 @@ internal static class FormDriver
 
     /// <summary>
     /// Presses the left button at the first point, moves through the others with the message loop
-    /// running between moves, and lets go at the last. Points are client coordinates; the cursor
-    /// is moved along, for drags that follow Cursor.Position.
+    /// running between moves, and lets go at the last. Points are client coordinates at the press;
+    /// as with a real mouse, each is the same place on the screen even when the window has moved
+    /// since, and the cursor is moved along for drags that follow Cursor.Position.
     /// </summary>
     public static void Drag(Control control, params Point[] path)
     {
+        Point origin = control.PointToScreen(Point.Empty);
         Invoke(control, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, path[0].X, path[0].Y, 0));
+        Point client = path[0];
 
         foreach (Point point in path.Skip(1))
         {
             Pump(50);
-            Cursor.Position = control.PointToScreen(point);
-            Invoke(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, point.X, point.Y, 0));
+            Cursor.Position = new Point(origin.X + point.X, origin.Y + point.Y);
+            client = control.PointToClient(Cursor.Position);
+            Invoke(control, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, client.X, client.Y, 0));
         }
 
-        Point last = path[path.Length - 1];
-        Invoke(control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, last.X, last.Y, 0));
+        Invoke(control, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, client.X, client.Y, 0));
     }
 
     public static void Key(Control control, Keys key)
