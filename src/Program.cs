@@ -14,12 +14,9 @@ internal static class Program
         using var singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out bool isFirstInstance);
         // Mono's named mutex is not shared between processes, so the first process also locks a
         // file in the user's application-data folder; the lock is held until Main returns as well.
-        string lockFolder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "DesktopGalleonReborn");
-        Directory.CreateDirectory(lockFolder);
+        Directory.CreateDirectory(SaveGameManager.SaveFolder);
         using var singleInstanceFile = new FileStream(
-            Path.Combine(lockFolder, "instance.lock"),
+            Path.Combine(SaveGameManager.SaveFolder, "instance.lock"),
             FileMode.OpenOrCreate,
             FileAccess.ReadWrite,
             FileShare.ReadWrite);

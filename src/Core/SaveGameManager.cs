@@ -27,11 +27,15 @@ public static class SaveGameManager
 
     public static bool HasSavedCampaignBattle { get; private set; }
 
-    private static string SaveFilePath =>
+    /// <summary>
+    /// The game's folder in the user's application-data folder.
+    /// </summary>
+    internal static string SaveFolder =>
         Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "DesktopGalleonReborn",
-            "save.txt");
+            "DesktopGalleonReborn");
+
+    private static string SaveFilePath => Path.Combine(SaveFolder, "save.txt");
 
     /// <summary>
     /// A missing file leaves every value as it starts.
@@ -150,7 +154,7 @@ public static class SaveGameManager
 
     private static void Save()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(SaveFilePath)!);
+        Directory.CreateDirectory(SaveFolder);
 
         File.WriteAllLines(
             SaveFilePath,
