@@ -12,11 +12,10 @@ public static class SaveGameManager
     private static int totalGold;
 
     /// <summary>
-    /// The campaign state at the last save; until a save exists it is the state CampaignProgress
-    /// starts with.
+    /// The campaign state at the last save; until a save exists no battle is won.
     /// </summary>
-    private static int savedCompletedBattleCount = CampaignProgress.CompletedBattleCount;
-    private static bool savedFreePlayUnlocked = CampaignProgress.FreePlayUnlocked;
+    private static int savedCompletedBattleCount;
+    private static bool savedFreePlayUnlocked;
 
     private static string savedIslandName = "";
     private static int savedBattleNumber;
@@ -38,18 +37,13 @@ public static class SaveGameManager
     private static string SaveFilePath => Path.Combine(SaveFolder, "save.txt");
 
     /// <summary>
-    /// A missing file leaves every value as it starts.
+    /// A missing file loads as an empty save: no battle won and free play locked.
     /// </summary>
     public static void Load()
     {
-        if (!File.Exists(SaveFilePath))
-        {
-            return;
-        }
-
         var values = new Dictionary<string, string>();
 
-        foreach (string line in File.ReadAllLines(SaveFilePath))
+        foreach (string line in File.Exists(SaveFilePath) ? File.ReadAllLines(SaveFilePath) : Array.Empty<string>())
         {
             int separator = line.IndexOf('=');
 

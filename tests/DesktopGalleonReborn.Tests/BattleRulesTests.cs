@@ -28,6 +28,21 @@ public class BattleRulesTests
     }
 
     [Fact]
+    public void SixStandardHitsEmptyAFullHullAndFiveDoNot()
+    {
+        var session = new BattleSession(BattleWindDirection.North);
+
+        for (int i = 0; i < 5; i++)
+        {
+            session.DamagePlayer(BattleSession.StandardEnemyCannonDamage);
+        }
+
+        Assert.True(session.PlayerHull > 1f);
+        session.DamagePlayer(BattleSession.StandardEnemyCannonDamage);
+        Assert.Equal(0f, session.PlayerHull);
+    }
+
+    [Fact]
     public void EncounterBuildsItsSpawnDefinitions()
     {
         BattleEncounter encounter = BattleEncounter.CreatePortRoyalBattle1();

@@ -27,6 +27,9 @@ public class DesktopJobTests : IDisposable
     [Fact]
     public void FirstShipSetupSavesTheProfileAndPutsTheShipOnTheDesktop()
     {
+        // A first start: no save file yet, so no battle is won and nothing is unlocked.
+        SaveGameManager.Load();
+        Assert.Equal((0, false, false), (CampaignProgress.CompletedBattleCount, CampaignProgress.FreePlayUnlocked, CampaignProgress.PortRoyalTreasureUnlocked));
         ShipProfile.ShipName = "";
         var setup = new ShipSetupForm(false);
         setup.Show();
@@ -52,6 +55,7 @@ public class DesktopJobTests : IDisposable
         ShipProfile.ShipName = "";
         SaveGameManager.Load();
         Assert.Equal("The Flying Dutchma", ShipProfile.ShipName);
+        Assert.Equal((0, false), (CampaignProgress.CompletedBattleCount, CampaignProgress.FreePlayUnlocked));
     }
 
     [Fact]

@@ -62,6 +62,12 @@ public sealed class BattleSession
             PlayerHull - damageAmount,
             0f,
             MaximumHull);
+
+        // Six standard hits from a full hull leave float rounding (about 1E-05), not hull.
+        if (PlayerHull < 0.001f)
+        {
+            PlayerHull = 0f;
+        }
     }
 
     /// <summary>
