@@ -1624,10 +1624,13 @@ public class DesktopOverlayForm : Form
         POINT spriteSourcePoint = new POINT(0, 0);
 
         // The layered window is repositioned every frame so its centre sits on the ship's
-        // screen-local (x, y); the window's own Location is only used before the first render.
+        // screen-local (x, y).
         POINT windowPosition = new POINT(
             targetScreen.Bounds.Left + (int)x - (canvasWidth / 2),
             targetScreen.Bounds.Top + (int)y - (canvasHeight / 2));
+        // The form's bounds follow the window first: Mono takes a window that X reports away from
+        // its form's bounds as moved by the user, and that closes the ship's menu.
+        SetBounds(windowPosition.X, windowPosition.Y, canvasWidth, canvasHeight);
 
         BLENDFUNCTION blendFunction = new BLENDFUNCTION
         {

@@ -175,6 +175,30 @@ public class DesktopJobTests : IDisposable
         Assert.True(Distance(ShipPosition(ship), before) > 20);
     }
 
+    /// <summary>
+    /// The menu is opened on the sailing ship and the message loop runs while its window moves.
+    /// </summary>
+    [Fact]
+    public void TheShipMenuStaysOpenWhileTheShipSailsAndUseKeyboardLeavesAutoShip()
+    {
+        DesktopOverlayForm ship = StartShip();
+        ShipMenu(ship, "Auto Ship");
+        var menu = FormDriver.Get<ContextMenuStrip>(ship, "shipContextMenu");
+        PointF before = ShipPosition(ship);
+
+        FormDriver.Click(ship, ship.Width / 2, ship.Height / 2, MouseButtons.Right);
+        for (int i = 0; i < 40 && Distance(ShipPosition(ship), before) <= 20; i++)
+        {
+            FormDriver.Pump(100);
+        }
+        FormDriver.Pump(300);
+
+        Assert.True(Distance(ShipPosition(ship), before) > 20);
+        Assert.True(menu.Visible);
+        menu.Items.Cast<ToolStripItem>().First(i => i.Text == "Use Keyboard").PerformClick();
+        Assert.False(FormDriver.Get<bool>(ship, "autoShipEnabled"));
+    }
+
     [Fact]
     public void TheShipIsDraggedAndThrownTheWayItWasMoved()
     {
