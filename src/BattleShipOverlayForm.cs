@@ -194,6 +194,7 @@ public sealed class BattleShipOverlayForm : Form
         }
         if (!gameSelected)
         {
+            shipMenu.Close();
             spaceWasDown = Keyboard.IsKeyDown(Keys.Space);
             if (sailingSoundActive)
             {
@@ -1106,12 +1107,14 @@ public sealed class BattleShipOverlayForm : Form
         shipMenu.Show(this, e.Location);
     }
     /// <summary>
-    /// Under X the focus reaches this window only after the right-click has opened the menu; that
-    /// focus change is the click's own, so it must not close the menu.
+    /// Under X the focus reaches this window only after the right-click has opened the menu, and
+    /// once a popup of the battle has closed, Mono hands the focus on from this window to the
+    /// battle's (the modal one). Those focus changes are the game's own, so they do not close the
+    /// menu; another application taking the focus deselects the game, and that closes it.
     /// </summary>
     private void OnShipMenuClosing(object? sender, ToolStripDropDownClosingEventArgs e)
     {
-        if (e.CloseReason == ToolStripDropDownCloseReason.AppFocusChange && ActiveForm == this)
+        if (e.CloseReason == ToolStripDropDownCloseReason.AppFocusChange)
         {
             e.Cancel = true;
         }

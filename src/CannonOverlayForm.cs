@@ -27,6 +27,9 @@ public sealed class CannonOverlayForm : Form
     private const int WS_EX_TOOLWINDOW = 0x00000080;
     private const int WM_NCHITTEST = 0x0084;
     private const int HTTRANSPARENT = -1;
+    private const int WM_SYSCOMMAND = 0x0112;
+    private const int SC_SIZE = 0xF000;
+    private const int SC_MOVE = 0xF010;
     private const int ULW_ALPHA = 0x00000002;
     private const byte AC_SRC_OVER = 0x00;
     private const byte AC_SRC_ALPHA = 0x01;
@@ -430,6 +433,14 @@ public sealed class CannonOverlayForm : Form
         {
             // Reports every point as transparent so mouse input goes to the windows underneath.
             message.Result = new IntPtr(HTTRANSPARENT);
+            return;
+        }
+
+        // Only the renders move and size this window. Under Mono their moves come back as the
+        // user's SC_MOVE or SC_SIZE (its windows have a 110x22 minimum size, so the bounds cannot
+        // simply follow), and those would close the ships' menus.
+        if (message.Msg == WM_SYSCOMMAND && (message.WParam.ToInt32() & 0xFFF0) is SC_MOVE or SC_SIZE)
+        {
             return;
         }
 

@@ -159,6 +159,22 @@ public class BattleJobTests : IDisposable
         Assert.Single(Enemies);
     }
 
+    /// <summary>
+    /// The cannon-ball window moves and resizes with every render of a volley.
+    /// </summary>
+    [Fact]
+    public void TheShipMenuStaysOpenWhileAVolleyFlies()
+    {
+        StartBattle();
+        var hull = new Point((int)ship.Position.X - shipOverlay.Left, (int)ship.Position.Y - shipOverlay.Top);
+        FormDriver.Click(shipOverlay, hull.X, hull.Y, MouseButtons.Right);
+
+        FormDriver.HoldKey("space", 150);
+        Assert.NotEmpty(shipOverlay.ActiveCannonballs);
+        FormDriver.Pump(500);
+        Assert.True(FormDriver.Get<ContextMenuStrip>(shipOverlay, "shipMenu").Visible);
+    }
+
     [Fact]
     public void HoldingEitherCtrlDrainsTheBoostMeterWhichRefillsOnRelease()
     {

@@ -269,6 +269,56 @@ public class CampaignJobTests : IDisposable
     }
 
     /// <summary>
+    /// In a battle the battle menu runs (a modal form), after the pause menu: the ship's menu opened
+    /// by a right-click on the hull stays open while the message loop runs, and its Drop Anchor
+    /// holds the ship against Follow Mouse.
+    /// </summary>
+    [Fact]
+    public void AfterThePauseMenuTheShipMenuStaysOpenAndItsDropAnchorHoldsTheShip()
+    {
+        SaveGameManager.SaveCampaign("Port Royal", 1, 100f, 3);
+        BattleMenuForm menu = OpenBattleMenu();
+        bool menuOpen = false;
+        var positions = new List<PointF>();
+
+        using (var popups = new Popups(20000))
+        {
+            popups.Then<BattleStartForm>(card => FormDriver.Click(card, PopupButton));
+            popups.Then<BattleForm>(battle =>
+            {
+                FormDriver.Key(battle, Keys.Escape);
+                var overlay = FormDriver.Get<BattleShipOverlayForm>(battle, "battleShipOverlayForm");
+                var ship = FormDriver.Get<BattleShip>(battle, "playerShip");
+                var shipMenu = FormDriver.Get<ContextMenuStrip>(overlay, "shipMenu");
+                FormDriver.Get<ToolStripMenuItem>(overlay, "followMouseItem").PerformClick();
+
+                // The ship's window is shown again after the pause; the battle's timers keep Mono's
+                // queue busy, so the click may take a while to arrive.
+                FormDriver.Pump(300);
+                FormDriver.ScreenClick(Point.Round(ship.Position), 3);
+                for (int i = 0; i < 40 && !shipMenu.Visible; i++)
+                {
+                    FormDriver.Pump(50);
+                }
+                FormDriver.Pump(500);
+                menuOpen = shipMenu.Visible;
+                FormDriver.Get<ToolStripMenuItem>(overlay, "anchorItem").PerformClick();
+                Cursor.Position = new Point(100, 100);
+                positions.Add(ship.Position);
+                FormDriver.Pump(400);
+                positions.Add(ship.Position);
+                battle.Close();
+            });
+            popups.Then<PauseMenuForm>(pause => FormDriver.Click(pause, ResumeButton));
+            FormDriver.Click(menu, ContinueButton);
+            popups.AssertAllAnswered();
+        }
+
+        Assert.True(menuOpen);
+        Assert.Equal(positions[0], positions[1]);
+    }
+
+    /// <summary>
     /// YES to "save your battle?" is what CONTINUE finds after a restart (Load stands for it).
     /// </summary>
     [Fact]

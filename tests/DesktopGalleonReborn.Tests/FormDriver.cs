@@ -76,6 +76,12 @@ internal static class FormDriver
     }
 
     /// <summary>
+    /// Clicks a mouse button (1 left, 3 right) at a point of the X display, as the user does.
+    /// </summary>
+    public static void ScreenClick(Point point, int button) =>
+        Xdotool("mousemove " + point.X + " " + point.Y + " click " + button);
+
+    /// <summary>
     /// Runs the WinForms message loop, so timers tick, for the given time. Mono's DoEvents returns
     /// only once no message is left, which never happens while a battle's timers run behind, so a
     /// message loop is run and ended by a timer.
