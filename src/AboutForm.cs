@@ -211,5 +211,18 @@ namespace DesktopGalleonReborn
                 }
             }
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                aboutImage.Dispose();
+                windArrow.Dispose();
+                returnFont.Dispose();
+                fonts.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
     }
 }

@@ -1295,8 +1295,8 @@ public sealed class BattleMenuForm : Form
     }
 
     /// <summary>
-    /// Only hides the form, so it can be shown again later. Hover state is cleared first so the
-    /// next show does not draw a stale highlight.
+    /// Only hides the form, so it can be shown again later. Hover state is cleared and the window
+    /// redrawn first so the next show does not draw a stale highlight.
     /// </summary>
     private void ReturnToDesktop()
     {
@@ -1304,6 +1304,7 @@ public sealed class BattleMenuForm : Form
         hoveringCloseButton = false;
         hoveringAboutButton = false;
         Cursor = Cursors.Default;
+        RenderLayeredWindow();
 
         desktopMenuForm?.UnlockDesktopUiAfterBattleMenu();
         Hide();

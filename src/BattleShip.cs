@@ -725,6 +725,10 @@ public sealed class BattleShip : IDisposable
             targetHeading -= 360f;
         }
 
+        // The error is taken before the turn is clamped to ±FollowMouseTurnSpeed, so it is the
+        // whole angle between the heading and the target.
+        float turnError = MathF.Abs(targetHeading);
+
         if (targetHeading > FollowMouseTurnSpeed)
         {
             targetHeading = FollowMouseTurnSpeed;
@@ -738,10 +742,6 @@ public sealed class BattleShip : IDisposable
         heading = NormalizeAngle(heading + targetHeading);
 
         double radians = (heading - 90f) * Math.PI / 180.0;
-
-        // targetHeading has already been clamped to ±FollowMouseTurnSpeed, so this is at most 2
-        // degrees here.
-        float turnError = MathF.Abs(targetHeading);
 
         // turnError large  -> little acceleration, strong correction priority
         // turnError small  -> full acceleration, ship committed to heading

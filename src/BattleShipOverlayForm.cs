@@ -396,6 +396,9 @@ public sealed class BattleShipOverlayForm : Form
             Point sinkingMouse = new(Cursor.Position.X - targetScreen.Bounds.Left, Cursor.Position.Y - targetScreen.Bounds.Top);
             playerShip.SetWindBoostActive(false);
             playerShip.Update(targetScreen.Bounds.Size, sinkingMouse);
+            // A sinking ship neither sails nor tacks, so these stop the loops it had playing.
+            UpdateSailingSound();
+            UpdateTackingSound(playerShip.Heading);
             UpdateCannonballs();
             UpdateMissEffects();
             UpdateShipHitEffects();

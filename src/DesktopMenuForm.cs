@@ -217,6 +217,10 @@ namespace DesktopGalleonReborn
         /// </summary>
         private void SetDesktopUiLock(DesktopUiLockMode lockMode)
         {
+            // A popup closed while the map stays open hands the lock back to the map.
+            if (lockMode == DesktopUiLockMode.None && mapOpen)
+                lockMode = DesktopUiLockMode.Map;
+
             desktopUiLockMode = lockMode;
 
             if (lockMode == DesktopUiLockMode.None)
@@ -1037,12 +1041,20 @@ namespace DesktopGalleonReborn
                         + "&body="
                         + body;
 
-                    Process.Start(
-                        ForSystemOpener(new ProcessStartInfo
-                        {
-                            FileName = mailto,
-                            UseShellExecute = true
-                        }));
+                    // With no mail handler (or no opener) on the system the shell refuses the
+                    // URI, and the click does nothing.
+                    try
+                    {
+                        Process.Start(
+                            ForSystemOpener(new ProcessStartInfo
+                            {
+                                FileName = mailto,
+                                UseShellExecute = true
+                            }));
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                    }
                 }
 
                 if (slot == 2)

@@ -852,7 +852,7 @@ public class DesktopOverlayForm : Form
                     (heading - 90f) * (MathF.PI / 180f);
 
                 float portX =
-                    MathF.Cos(headingRadians);
+                    -MathF.Sin(headingRadians);
 
                 fireSide =
                     portX >= 0f
@@ -1014,6 +1014,11 @@ public class DesktopOverlayForm : Form
                         headingDifference -= 360f;
                     }
 
+                    // The error is taken before the turn is clamped, so it is the whole angle
+                    // off course.
+                    float headingError =
+                        MathF.Abs(headingDifference);
+
                     if (headingDifference > FollowMouseTurnSpeed)
                     {
                         headingDifference = FollowMouseTurnSpeed;
@@ -1028,9 +1033,6 @@ public class DesktopOverlayForm : Form
 
                     double headingRadians =
                         (heading - 90f) * Math.PI / 180.0;
-
-                    float headingError =
-                        MathF.Abs(headingDifference);
 
                     // Thrust fades as the heading error grows: at 37.5 degrees off course it is
                     // halved, and never below 12 percent so the ship keeps turning under way.

@@ -215,6 +215,14 @@ public class HelpPopupForm : Form
                     ? Cursors.Hand
                     : Cursors.Default;
         };
+        // A pointer that leaves quickly gets no last move inside, so the hover is cleared here.
+        MouseLeave += (_, _) =>
+        {
+            hoveringControls = false;
+            hoveringPickups = false;
+            hoveringDone = false;
+            Invalidate();
+        };
         MouseDown += (_, e) =>
         {
             KeepShipOnTop();
@@ -447,6 +455,9 @@ public class HelpPopupForm : Form
         if (pickupIndex == 11)
             nameFont = new Font(labelFont.FontFamily, labelFont.Size - 2f, labelFont.Style);
         g.DrawString(name, nameFont, textBrush, SR(110, 138, 320, 50), format);
+
+        if (nameFont != labelFont)
+            nameFont.Dispose();
     }
 
     private string GetPickupName(int index)

@@ -187,7 +187,7 @@ public sealed class MapMessageForm : Form
             while (fitSize > 14f)
             {
                 using var candidateFont = new Font(messageFont.FontFamily, fitSize, messageFont.Style, GraphicsUnit.Pixel);
-                var size = e.Graphics.MeasureString(messageText, candidateFont, messageRect.Size, format);
+                var size = e.Graphics.MeasureString(messageText, candidateFont, messageRect.Width, format);
                 if (size.Width <= messageRect.Width && size.Height <= messageRect.Height) break;
                 fitSize -= 0.5f;
             }

@@ -588,11 +588,23 @@ namespace DesktopGalleonReborn
 
         protected override void Dispose(bool disposing)
         {
-            // The images, font collection and caret timer are not in components, so they are not
-            // disposed here.
+            // The images, font collection and caret timer are not in components, so they are
+            // disposed here by name.
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                caretTimer.Dispose();
+                backplate.Dispose();
+                titlebar.Dispose();
+                myship.Dispose();
+                ship.Dispose();
+                inputBox.Dispose();
+                doneButton.Dispose();
+                button.Dispose();
+                fonts.Dispose();
             }
             base.Dispose(disposing);
         }

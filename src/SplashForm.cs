@@ -363,6 +363,14 @@ public class SplashForm : Form
             components.Dispose();
         }
 
+        if (disposing)
+        {
+            startButtonTimer.Dispose();
+            splash.Dispose();
+            startButton.Dispose();
+            closeButton.Dispose();
+        }
+
         base.Dispose(disposing);
     }
 

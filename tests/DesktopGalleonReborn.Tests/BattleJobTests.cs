@@ -122,6 +122,16 @@ public class BattleJobTests : IDisposable
         ship.SetBattleWindDirection(BattleWindDirection.North);
 
         ClickShipMenu("followMouseItem");
+        // Thrust fades with the whole heading error, so a pointer astern pushes far less than one
+        // ahead.
+        float FirstPush(float pointerY)
+        {
+            PlaceShip(centre);
+            ship.Update(Screen.PrimaryScreen.Bounds.Size, new Point((int)centre.X, (int)pointerY));
+            return Distance(ship.Velocity, PointF.Empty);
+        }
+        Assert.True(FirstPush(centre.Y + 500) < FirstPush(centre.Y - 500) / 2);
+
         Cursor.Position = target;
         Assert.True(PumpUntil(() => Distance(ship.Position, target) < 250f));
 

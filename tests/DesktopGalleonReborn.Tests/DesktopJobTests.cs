@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using DesktopGalleonReborn.Core;
 using DesktopGalleonReborn.Game.Battle;
+using DesktopGalleonReborn.Game.Combat;
 
 namespace DesktopGalleonReborn.Tests;
 
@@ -150,6 +151,21 @@ public class DesktopJobTests : IDisposable
     {
         DesktopOverlayForm ship = StartShip();
         ShipMenu(ship, "Follow Mouse");
+        // Thrust fades with the whole heading error, so a pointer astern pushes far less than one
+        // ahead.
+        float FirstPush(int pointerY)
+        {
+            FormDriver.Set(ship, "x", 960f);
+            FormDriver.Set(ship, "y", 540f);
+            FormDriver.Set(ship, "heading", 0f);
+            FormDriver.Set(ship, "velocityX", 0f);
+            FormDriver.Set(ship, "velocityY", 0f);
+            Cursor.Position = new Point(960, pointerY);
+            FormDriver.Call(ship, "GameLoop", null, EventArgs.Empty);
+            return Distance(new PointF(FormDriver.Get<float>(ship, "velocityX"), FormDriver.Get<float>(ship, "velocityY")), PointF.Empty);
+        }
+        Assert.True(FirstPush(1040) < FirstPush(40) / 2);
+
         PointF before = ShipPosition(ship);
         Cursor.Position = new Point(200, 200);
 
@@ -247,6 +263,12 @@ public class DesktopJobTests : IDisposable
         FormDriver.Pump(3000);
         Assert.Empty(balls);
         Assert.NotEmpty(FormDriver.Get<System.Collections.IList>(ship, "activeMissEffects"));
+
+        // With no arrow held, the broadside goes to the side that faces screen-right.
+        FormDriver.Set(ship, "heading", 135f);
+        FormDriver.HoldKey("space", 100);
+        Assert.Equal(4, balls.Count);
+        Assert.All(balls.Cast<Cannonball>(), ball => Assert.True(ball.VelocityX > 0));
     }
 
     [Fact]
@@ -334,6 +356,10 @@ public class DesktopJobTests : IDisposable
             Assert.Equal(3, opened.Length);
             Assert.Single(opened, uri => uri.StartsWith("mailto:?subject=Desktop%20Galleon%20Reborn&body="));
             Assert.Equal(2, opened.Count(uri => uri.StartsWith("https://")));
+
+            // With no opener at all, Send to a Friend does nothing.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(folder, "none"));
+            FormDriver.Click(panel, Slot(panel, 145));
         }
         finally
         {

@@ -5,9 +5,9 @@ namespace DesktopGalleonReborn.Game.Battle;
 /// </summary>
 public static class CampaignProgress
 {
-    public static int CompletedBattleCount { get; private set; } = 9;
+    public static int CompletedBattleCount { get; private set; }
 
-    public static bool FreePlayUnlocked { get; private set; } = true;
+    public static bool FreePlayUnlocked { get; private set; }
 
     public static bool PortRoyalTreasureUnlocked =>
         CompletedBattleCount >= 3;

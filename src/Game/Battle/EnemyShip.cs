@@ -684,7 +684,10 @@ namespace DesktopGalleonReborn.Game.Battle
             if (IsDestroyed)
                 return;
 
-            Bitmap ship = GetCurrentScaledShipBitmap();
+            // GetCurrentScaledShipBitmap prepares the shared frames; the normal frame is drawn,
+            // so a flash is tinted once below.
+            GetCurrentScaledShipBitmap();
+            Bitmap ship = sharedScaledFrames![GetFrameIndexForHeading(heading)];
 
             int drawX = (int)Math.Round(
                 x - (ship.Width / 2.0f));
