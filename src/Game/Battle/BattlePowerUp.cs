@@ -40,9 +40,9 @@ public sealed class BattlePowerUp : System.IDisposable
             // Fade-in is linear: at 0.75 s the opacity is round(0.5 * 255) = 128.
             if (ageSeconds < FadeInDurationSeconds)
             {
-                float originProgress = System.Math.Clamp(ageSeconds / FadeInDurationSeconds, 0f, 1f);
+                float fadeInProgress = System.Math.Clamp(ageSeconds / FadeInDurationSeconds, 0f, 1f);
 
-                return (byte)System.Math.Clamp(System.Math.Round(originProgress * 255f), 0, 255);
+                return (byte)System.Math.Clamp(System.Math.Round(fadeInProgress * 255f), 0, 255);
             }
 
             // The flash window runs 1.6 s and matches FlashDurationSeconds; these literals and the

@@ -231,12 +231,12 @@ namespace DesktopGalleonReborn.Game.Battle
                 ResetTargetDecisionTimer();
             }
 
-            float targetLengthX = targetX - x;
-            float targetLengthY = targetY - y;
+            float targetOffsetX = targetX - x;
+            float targetOffsetY = targetY - y;
 
             float targetDistance = MathF.Sqrt(
-                targetLengthX * targetLengthX +
-                targetLengthY * targetLengthY);
+                targetOffsetX * targetOffsetX +
+                targetOffsetY * targetOffsetY);
 
             // Retargets at once on arrival, and recomputes the offsets so this frame steers toward
             // the new point.
@@ -245,34 +245,34 @@ namespace DesktopGalleonReborn.Game.Battle
                 PickCombatTarget(battleAreaSize, playerPosition);
                 ResetTargetDecisionTimer();
 
-                targetLengthX = targetX - x;
-                targetLengthY = targetY - y;
+                targetOffsetX = targetX - x;
+                targetOffsetY = targetY - y;
             }
 
             // Atan2 gives 0 along +x; adding 90 shifts it into the heading frame, and subtracting
             // the current heading gives the turn needed in 0..360.
-            float desiredHeading =
+            float turnAmount =
                 NormalizeAngle(
                     NormalizeAngle(
                         (float)(Math.Atan2(
-                            targetLengthY,
-                            targetLengthX) * 180.0 / Math.PI) + 90.0f) -
+                            targetOffsetY,
+                            targetOffsetX) * 180.0 / Math.PI) + 90.0f) -
                     heading);
 
             // Maps the turn into -180..180 so the ship turns the shorter way round.
-            if (desiredHeading > 180.0f)
+            if (turnAmount > 180.0f)
             {
-                desiredHeading -= 360.0f;
+                turnAmount -= 360.0f;
             }
 
             // Limits turning to 1.15 degrees per frame, about 72 degrees per second at the fixed
             // step.
-            desiredHeading = Math.Clamp(
-                desiredHeading,
+            turnAmount = Math.Clamp(
+                turnAmount,
                 -TurnSpeed,
                 TurnSpeed);
 
-            heading = NormalizeAngle(heading + desiredHeading);
+            heading = NormalizeAngle(heading + turnAmount);
 
             double directionRadians =
                 ((heading - 90.0f) * Math.PI) / 180.0;
@@ -535,21 +535,21 @@ namespace DesktopGalleonReborn.Game.Battle
         private void KeepInsideBattleArea(Size battleAreaSize)
         {
             SizeF currentSize = CurrentScaledSize;
-            float halfShipWidth = currentSize.Width * 0.25f;
-            float halfShipHeight = currentSize.Height * 0.25f;
+            float quarterShipWidth = currentSize.Width * 0.25f;
+            float quarterShipHeight = currentSize.Height * 0.25f;
 
-            if (x < halfShipWidth)
+            if (x < quarterShipWidth)
             {
-                x = halfShipWidth;
+                x = quarterShipWidth;
                 // Forces velocity to point back inward, and a fresh target stops the ship steering
                 // straight back at the wall.
                 velocityX = MathF.Abs(velocityX);
                 PickNewTarget(battleAreaSize);
             }
 
-            if (x > battleAreaSize.Width - halfShipWidth)
+            if (x > battleAreaSize.Width - quarterShipWidth)
             {
-                x = battleAreaSize.Width - halfShipWidth;
+                x = battleAreaSize.Width - quarterShipWidth;
                 velocityX = -MathF.Abs(velocityX);
                 PickNewTarget(battleAreaSize);
             }
@@ -563,9 +563,9 @@ namespace DesktopGalleonReborn.Game.Battle
                 PickNewTarget(battleAreaSize);
             }
 
-            if (y > battleAreaSize.Height - halfShipHeight)
+            if (y > battleAreaSize.Height - quarterShipHeight)
             {
-                y = battleAreaSize.Height - halfShipHeight;
+                y = battleAreaSize.Height - quarterShipHeight;
                 velocityY = -MathF.Abs(velocityY);
                 PickNewTarget(battleAreaSize);
             }
@@ -907,7 +907,7 @@ namespace DesktopGalleonReborn.Game.Battle
 
         private static Image[] LoadShipFrames(EnemyShipType type)
         {
-            string fileName = type switch
+            string folderName = type switch
             {
                 EnemyShipType.Interceptor => "INTERCEPTOR",
                 EnemyShipType.Galleon => "GALLEON",
@@ -920,7 +920,7 @@ namespace DesktopGalleonReborn.Game.Battle
                 "Assets",
                 "Images",
                 "Ships",
-                fileName);
+                folderName);
 
             if (!Directory.Exists(shipFolder))
             {

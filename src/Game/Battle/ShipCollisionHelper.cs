@@ -40,7 +40,7 @@ public static class ShipCollisionHelper
     ///
     /// The returned direction is the normal used to separate the first ship from
     /// the second ship. The second ship should receive the opposite of that
-    /// direction. The returned tightening coefficient is the amount of overlap
+    /// direction. The returned penetration is the amount of overlap
     /// that must be removed by physically moving one or both ships away from the
     /// join.
     /// </summary>
@@ -125,13 +125,13 @@ public static class ShipCollisionHelper
 
         // This is always positive here. For example, radii 17 and 17 with spines 20 apart give an
         // overlap of 14.
-        float tighteningCoefficient = separationBound - distance;
+        float penetration = separationBound - distance;
 
         return new ShipCollisionResult(
             true,
             directionX,
             directionY,
-            tighteningCoefficient);
+            penetration);
     }
 
     /// <summary>

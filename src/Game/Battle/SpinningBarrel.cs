@@ -27,7 +27,7 @@ public sealed class SpinningBarrel : BattleObstacle
     private float animationTimerSeconds;
 
     /// <summary>
-    /// Gameplay requirement: advance the rotating barrel sequence every 0.025 seconds.
+    /// Advances the rotating barrel sequence every 0.025 seconds.
     /// </summary>
     private const float FrameDurationSeconds = 0.025f;
 
