@@ -464,7 +464,7 @@ public sealed class BattleHud
 		if (displayedCannonPowerUp ==
 			PlayerCannonPowerUp.Golden)
 		{
-			Rectangle cannonFlashBounds = SR(
+			Rectangle goldenIconBounds = SR(
 				HullIconX,
 				CannonIconY,
 				CannonIconWidth,
@@ -472,7 +472,7 @@ public sealed class BattleHud
 
 			graphics.DrawImage(
 				goldenCannonsHudImage,
-				cannonFlashBounds);
+				goldenIconBounds);
 		}
 		else if (
 			displayedCannonPowerUp ==

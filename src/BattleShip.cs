@@ -632,19 +632,19 @@ public sealed class BattleShip : IDisposable
         float followTargetX = mousePosition.X;
         float followTargetY = mousePosition.Y;
 
-        float offsetFromCursorToShipX = followTargetX - x;
-        float offsetFromCursorToShipY = followTargetY - y;
+        float offsetFromShipToCursorX = followTargetX - x;
+        float offsetFromShipToCursorY = followTargetY - y;
 
         float offsetDistanceFromCursor = MathF.Sqrt(
-            offsetFromCursorToShipX * offsetFromCursorToShipX +
-            offsetFromCursorToShipY * offsetFromCursorToShipY);
+            offsetFromShipToCursorX * offsetFromShipToCursorX +
+            offsetFromShipToCursorY * offsetFromShipToCursorY);
 
         // This guard skips the division when the ship is already on the cursor. The target then
         // stays at the cursor itself.
         if (offsetDistanceFromCursor > 0.001f)
         {
-            float normalizedOffsetX = offsetFromCursorToShipX / offsetDistanceFromCursor;
-            float normalizedOffsetY = offsetFromCursorToShipY / offsetDistanceFromCursor;
+            float normalizedOffsetX = offsetFromShipToCursorX / offsetDistanceFromCursor;
+            float normalizedOffsetY = offsetFromShipToCursorY / offsetDistanceFromCursor;
 
             // The target sits 55 px short of the cursor along the ship-to-cursor line. A ship 200
             // px from the cursor therefore aims at a point 145 px away, so it parks beside the
@@ -665,29 +665,29 @@ public sealed class BattleShip : IDisposable
             // Atan2 plus 90 converts into the same convention as heading. The double normalize and
             // the -360 step turn the difference into a signed turn in the range (-180, 180], so
             // the ship always turns the shorter way round.
-            float cursorHeading =
+            float cursorTurn =
                 NormalizeAngle(
                     NormalizeAngle(
                         (float)(
-                            Math.Atan2(offsetFromCursorToShipY, offsetFromCursorToShipX) *
+                            Math.Atan2(offsetFromShipToCursorY, offsetFromShipToCursorX) *
                             180.0 /
                             Math.PI) +
                         90f) -
                     heading);
 
-            if (cursorHeading > 180f)
+            if (cursorTurn > 180f)
             {
-                cursorHeading -= 360f;
+                cursorTurn -= 360f;
             }
 
-            if (cursorHeading > FollowMouseTurnSpeed)
+            if (cursorTurn > FollowMouseTurnSpeed)
             {
-                cursorHeading = FollowMouseTurnSpeed;
+                cursorTurn = FollowMouseTurnSpeed;
             }
 
-            if (cursorHeading < -FollowMouseTurnSpeed)
+            if (cursorTurn < -FollowMouseTurnSpeed)
             {
-                cursorHeading = -FollowMouseTurnSpeed;
+                cursorTurn = -FollowMouseTurnSpeed;
             }
 
             float movementSpeed = MathF.Sqrt(
@@ -701,7 +701,7 @@ public sealed class BattleShip : IDisposable
                     0.85f,
                     0.45f + movementSpeed / MaxSpeed * 0.4f);
 
-            heading = NormalizeAngle(heading + cursorHeading * settleTurnFactor);
+            heading = NormalizeAngle(heading + cursorTurn * settleTurnFactor);
 
             velocityX *= 0.993f;
             velocityY *= 0.993f;
@@ -710,7 +710,7 @@ public sealed class BattleShip : IDisposable
 
         // This uses the same signed-turn conversion as the settling branch, but toward the offset
         // target rather than the cursor.
-        float targetHeading =
+        float targetTurn =
             NormalizeAngle(
                 NormalizeAngle(
                     (float)(
@@ -720,26 +720,26 @@ public sealed class BattleShip : IDisposable
                     90f) -
                 heading);
 
-        if (targetHeading > 180f)
+        if (targetTurn > 180f)
         {
-            targetHeading -= 360f;
+            targetTurn -= 360f;
         }
 
         // The error is taken before the turn is clamped to ±FollowMouseTurnSpeed, so it is the
         // whole angle between the heading and the target.
-        float turnError = MathF.Abs(targetHeading);
+        float turnError = MathF.Abs(targetTurn);
 
-        if (targetHeading > FollowMouseTurnSpeed)
+        if (targetTurn > FollowMouseTurnSpeed)
         {
-            targetHeading = FollowMouseTurnSpeed;
+            targetTurn = FollowMouseTurnSpeed;
         }
 
-        if (targetHeading < -FollowMouseTurnSpeed)
+        if (targetTurn < -FollowMouseTurnSpeed)
         {
-            targetHeading = -FollowMouseTurnSpeed;
+            targetTurn = -FollowMouseTurnSpeed;
         }
 
-        heading = NormalizeAngle(heading + targetHeading);
+        heading = NormalizeAngle(heading + targetTurn);
 
         double radians = (heading - 90f) * Math.PI / 180.0;
 
@@ -864,40 +864,40 @@ public sealed class BattleShip : IDisposable
             return;
         }
 
-        Image testShip = shipFrames[GetFrameIndexForHeading(visualHeading)];
-        SizeF size = GetScaledShipSize(testShip);
+        Image ship = shipFrames[GetFrameIndexForHeading(visualHeading)];
+        SizeF size = GetScaledShipSize(ship);
 
         // The side and bottom limits use a quarter of the scaled sprite, never less than 45 px, so
         // up to half of the sprite can leave the area before the bounce.
-        float halfWidth = Math.Max(VisibleMargin, size.Width * 0.25f);
-        float halfHeight = Math.Max(VisibleMargin, size.Height * 0.25f);
+        float horizontalMargin = Math.Max(VisibleMargin, size.Width * 0.25f);
+        float bottomMargin = Math.Max(VisibleMargin, size.Height * 0.25f);
 
         // A bounce sets a fixed outward speed rather than reflecting the velocity, so every wall
         // hit pushes the ship back at 4.2 px per tick.
-        if (x < halfWidth)
+        if (x < horizontalMargin)
         {
-            x = halfWidth;
+            x = horizontalMargin;
             velocityX = BounceImpulse;
         }
 
-        if (x > battleAreaSize.Width - halfWidth)
+        if (x > battleAreaSize.Width - horizontalMargin)
         {
-            x = battleAreaSize.Width - halfWidth;
+            x = battleAreaSize.Width - horizontalMargin;
             velocityX = -BounceImpulse;
         }
 
         // The top edge works differently: y may go up to 10% of the sprite height above zero.
-        float halfOverflowAllowance2 = -size.Height * 0.10f;
+        float topLimit = -size.Height * 0.10f;
 
-        if (y < halfOverflowAllowance2)
+        if (y < topLimit)
         {
-            y = halfOverflowAllowance2;
+            y = topLimit;
             velocityY = BounceImpulse;
         }
 
-        if (y > battleAreaSize.Height - halfHeight)
+        if (y > battleAreaSize.Height - bottomMargin)
         {
-            y = battleAreaSize.Height - halfHeight;
+            y = battleAreaSize.Height - bottomMargin;
             velocityY = -BounceImpulse;
         }
     }

@@ -701,7 +701,7 @@ public sealed class BattleShipOverlayForm : Form
                 break;
         }
         CannonRechargeChanged?.Invoke(0f);
-        const float forwardOffset = 42f;
+        const float broadsideOffset = 42f;
         const float spawnHeight = 20f;
         const float initialVerticalVelocity = 191f;
         const float horizontalLaunchSpeed = 615f;
@@ -746,18 +746,18 @@ public sealed class BattleShipOverlayForm : Form
             float volleyMagnitude = horizontalLaunchSpeed + volleyFullSpeedVariations[index];
             // Adds a downward start offset of up to 20 px when the ship heads sideways on screen,
             // because |forwardX| is 1 when heading east or west.
-            float volleySpeedScale = MathF.Abs(forwardX) * 20f;
-            float volleyStartX = shipPosition.X + forwardX * volleyForwardOffsets[index] + sideX * forwardOffset;
-            float volleyStartY = shipPosition.Y + forwardY * volleyForwardOffsets[index] + sideY * forwardOffset + volleySpeedScale;
+            float downwardStartOffset = MathF.Abs(forwardX) * 20f;
+            float volleyStartX = shipPosition.X + forwardX * volleyForwardOffsets[index] + sideX * broadsideOffset;
+            float volleyStartY = shipPosition.Y + forwardY * volleyForwardOffsets[index] + sideY * broadsideOffset + downwardStartOffset;
             // The four balls spread along the hull through opposing forward launch speeds (±248,
             // ±83) and small per-ball magnitude tweaks, and inherit 35% of the ship's velocity.
-            float horizontalSpeed = directionX * volleyMagnitude + forwardX * volleyLaunchSpeeds[index] + playerVelocity.X * 0.35f;
+            float horizontalSpeedX = directionX * volleyMagnitude + forwardX * volleyLaunchSpeeds[index] + playerVelocity.X * 0.35f;
             float horizontalSpeedY = directionY * volleyMagnitude + forwardY * volleyLaunchSpeeds[index] + playerVelocity.Y * 0.35f;
             activeCannonballs.Add(new Cannonball
             {
                 X = volleyStartX,
                 Y = volleyStartY,
-                VelocityX = horizontalSpeed,
+                VelocityX = horizontalSpeedX,
                 VelocityY = horizontalSpeedY,
                 Height = spawnHeight,
                 VerticalVelocity = initialVerticalVelocity,

@@ -40,15 +40,14 @@ public sealed class CannonOverlayForm : Form
         cannonballImage = cannonball;
         cannonballShadowImage = cannonballShadow;
 
-        string[] paths = [AppContext.BaseDirectory, "Assets", "Images", "PowerUps", "Projectiles"];
-        string pProjectiles = Path.Combine(paths);
-        string pGhost = Path.Combine(pProjectiles, "GHOSTCANNONBALL.PNG");
-        string pFire = Path.Combine(pProjectiles, "FIREBALL.PNG");
+        string projectilesFolder = Path.Combine(AppContext.BaseDirectory, "Assets", "Images", "PowerUps", "Projectiles");
+        string ghostCannonballPath = Path.Combine(projectilesFolder, "GHOSTCANNONBALL.PNG");
+        string fireCannonballPath = Path.Combine(projectilesFolder, "FIREBALL.PNG");
 
         // Ghost and fire images are optional; the miss and ship-hit folders are required and throw
         // if missing or empty.
-        if (File.Exists(pGhost)) ghostCannonballImage = Image.FromFile(pGhost);
-        if (File.Exists(pFire)) fireCannonballImage = Image.FromFile(pFire);
+        if (File.Exists(ghostCannonballPath)) ghostCannonballImage = Image.FromFile(ghostCannonballPath);
+        if (File.Exists(fireCannonballPath)) fireCannonballImage = Image.FromFile(fireCannonballPath);
         missFrames = LoadMissFrames();
         maximumMissFrameWidth = missFrames.Max(frame => frame.Width);
         maximumMissFrameHeight = missFrames.Max(frame => frame.Height);
@@ -105,10 +104,10 @@ public sealed class CannonOverlayForm : Form
             float ballTop = cannonball.Y - cannonball.Height - 20 - halfHeight;
             float ballBottom = cannonball.Y - cannonball.Height - 20 + halfHeight;
 
-            float shadowLeft = cannonball.X + 0 - shadowHalfWidth;
-            float shadowRight = cannonball.X + 0 + shadowHalfWidth;
-            float shadowTop = cannonball.Y + 0 - shadowHalfHeight;
-            float shadowBottom = cannonball.Y + 0 + shadowHalfHeight;
+            float shadowLeft = cannonball.X - shadowHalfWidth;
+            float shadowRight = cannonball.X + shadowHalfWidth;
+            float shadowTop = cannonball.Y - shadowHalfHeight;
+            float shadowBottom = cannonball.Y + shadowHalfHeight;
 
             minimumX = MathF.Min(minimumX, MathF.Min(ballLeft, shadowLeft));
             maximumX = MathF.Max(maximumX, MathF.Max(ballRight, shadowRight));
@@ -184,8 +183,8 @@ public sealed class CannonOverlayForm : Form
 
         foreach (Cannonball cannonball in cannonballs)
         {
-            float shadowX = cannonball.X + 0 - renderLeft - shadowHalfWidth;
-            float shadowY = cannonball.Y + 0 - renderTop - shadowHalfHeight;
+            float shadowX = cannonball.X - renderLeft - shadowHalfWidth;
+            float shadowY = cannonball.Y - renderTop - shadowHalfHeight;
             Rectangle shadowDestination = new Rectangle((int)MathF.Round(shadowX), (int)MathF.Round(shadowY), cannonballShadowImage.Width, cannonballShadowImage.Height);
             graphics.DrawImage(cannonballShadowImage, shadowDestination, 0, 0, cannonballShadowImage.Width, cannonballShadowImage.Height, GraphicsUnit.Pixel, shadowAttributes);
 

@@ -432,16 +432,6 @@ namespace DesktopGalleonReborn
                 return;
             }
 
-            // The tick count is floored at 1 so that a report with no ticks does not divide by
-            // zero.
-            long tickCount = Math.Max(1L, performanceTickCount);
-            double averageTickMilliseconds = totalTickMilliseconds / tickCount;
-            double toolLimitedTicksPerSecond = averageTickMilliseconds <= 0.0001
-                ? 0.0
-                : 1000.0 / averageTickMilliseconds;
-
-            long detailSamples = Math.Max(1L, renderDetailSampleCount);
-
             ResetPerformanceCounters();
         }
 
@@ -624,34 +614,34 @@ namespace DesktopGalleonReborn
                     ? 1f
                     : -1f;
 
-            float outward_X = starboardX * sideSign;
-            float outward_Y = starboardY * sideSign;
+            float outwardX = starboardX * sideSign;
+            float outwardY = starboardY * sideSign;
 
             // Each shell's base direction is outward, tilted slightly aft by 0.18 of forward and
             // renormalised, so the volley trails the ship's motion.
-            float initialForwardX =
-                outward_X - (forwardX * 0.18f);
-            float initialForwardY =
-                outward_Y - (forwardY * 0.18f);
+            float initialDirectionX =
+                outwardX - (forwardX * 0.18f);
+            float initialDirectionY =
+                outwardY - (forwardY * 0.18f);
             float initialDirectionLength = MathF.Sqrt(
-                (initialForwardX * initialForwardX) +
-                (initialForwardY * initialForwardY));
+                (initialDirectionX * initialDirectionX) +
+                (initialDirectionY * initialDirectionY));
 
             if (initialDirectionLength > 0.001f)
             {
-                initialForwardX /= initialDirectionLength;
-                initialForwardY /= initialDirectionLength;
+                initialDirectionX /= initialDirectionLength;
+                initialDirectionY /= initialDirectionLength;
             }
 
             float strength;
             float sideOffset;
 
-            EnemyShip.EnemyShipType paintedShipType =
+            EnemyShip.EnemyShipType shipType =
                 enemyShip.ShipType;
 
             // The three ship types differ only in the number of guns and their spacing. Each array
             // must have one entry per gun, indexed in step with longitudinalFactors.
-            if (paintedShipType ==
+            if (shipType ==
                 EnemyShip.EnemyShipType.Galleon)
             {
                 strength = 615f;
@@ -673,7 +663,7 @@ namespace DesktopGalleonReborn
                     248f
                 };
 
-                float[] launchForwardOffsets =
+                float[] launchSpeedOffsets =
                 {
                     -15f,
                     19f,
@@ -685,8 +675,8 @@ namespace DesktopGalleonReborn
                      cannonIndex < longitudinalFactors.Length;
                      cannonIndex++)
                 {
-                    float tubeForwardOffset =
-                        strength + launchForwardOffsets[cannonIndex];
+                    float launchSpeed =
+                        strength + launchSpeedOffsets[cannonIndex];
 
                     // Lift the shell away from the waterline before it
                     // starts following its downward velocity toward the sea.
@@ -695,12 +685,12 @@ namespace DesktopGalleonReborn
                     float muzzleX =
                         shipPosition.X +
                         (forwardX * longitudinalFactors[cannonIndex]) +
-                        (outward_X * sideOffset);
+                        (outwardX * sideOffset);
 
                     float muzzleY =
                         shipPosition.Y +
                         (forwardY * longitudinalFactors[cannonIndex]) +
-                        (outward_Y * sideOffset) +
+                        (outwardY * sideOffset) +
                         tubeLift;
 
                     // Launch velocity is the tilted outward direction times about 600 to 645 px/s,
@@ -708,12 +698,12 @@ namespace DesktopGalleonReborn
                     // quarter of the ship's velocity. For the galleon's first gun that is 600
                     // outward-aft, minus 248 along forward.
                     float velocityX =
-                        (initialForwardX * tubeForwardOffset) +
+                        (initialDirectionX * launchSpeed) +
                         (forwardX * forwardLaunchComponents[cannonIndex]) +
                         (shipVelocity.X * 0.25f);
 
                     float velocityY =
-                        (initialForwardY * tubeForwardOffset) +
+                        (initialDirectionY * launchSpeed) +
                         (forwardY * forwardLaunchComponents[cannonIndex]) +
                         (shipVelocity.Y * 0.25f);
 
@@ -735,7 +725,7 @@ namespace DesktopGalleonReborn
 
                 return;
             }
-            else if (paintedShipType == EnemyShip.EnemyShipType.GhostShip)
+            else if (shipType == EnemyShip.EnemyShipType.GhostShip)
             {
                 strength = 615f;
                 sideOffset = 38f;
@@ -760,7 +750,7 @@ namespace DesktopGalleonReborn
                     248f
                 };
 
-                float[] launchForwardOffsets =
+                float[] launchSpeedOffsets =
                 {
                     -15f,
                     8f,
@@ -774,8 +764,8 @@ namespace DesktopGalleonReborn
                      cannonIndex < longitudinalFactors.Length;
                      cannonIndex++)
                 {
-                    float tubeForwardOffset =
-                        strength + launchForwardOffsets[cannonIndex];
+                    float launchSpeed =
+                        strength + launchSpeedOffsets[cannonIndex];
 
                     // Lift the shell away from the waterline before it
                     // starts following its downward velocity toward the sea.
@@ -784,21 +774,21 @@ namespace DesktopGalleonReborn
                     float muzzleX =
                         shipPosition.X +
                         (forwardX * longitudinalFactors[cannonIndex]) +
-                        (outward_X * sideOffset);
+                        (outwardX * sideOffset);
 
                     float muzzleY =
                         shipPosition.Y +
                         (forwardY * longitudinalFactors[cannonIndex]) +
-                        (outward_Y * sideOffset) +
+                        (outwardY * sideOffset) +
                         tubeLift;
 
                     float velocityX =
-                        (initialForwardX * tubeForwardOffset) +
+                        (initialDirectionX * launchSpeed) +
                         (forwardX * forwardLaunchComponents[cannonIndex]) +
                         (shipVelocity.X * 0.25f);
 
                     float velocityY =
-                        (initialForwardY * tubeForwardOffset) +
+                        (initialDirectionY * launchSpeed) +
                         (forwardY * forwardLaunchComponents[cannonIndex]) +
                         (shipVelocity.Y * 0.25f);
 
@@ -837,7 +827,7 @@ namespace DesktopGalleonReborn
                     248f
                 };
 
-                float[] launchForwardOffsets =
+                float[] launchSpeedOffsets =
                 {
                     -15f,
                     30,
@@ -848,8 +838,8 @@ namespace DesktopGalleonReborn
                      cannonIndex < longitudinalFactors.Length;
                      cannonIndex++)
                 {
-                    float tubeForwardOffset =
-                        strength + launchForwardOffsets[cannonIndex];
+                    float launchSpeed =
+                        strength + launchSpeedOffsets[cannonIndex];
 
                     // Lift the shell away from the waterline before it
                     // starts following its downward velocity toward the sea.
@@ -858,21 +848,21 @@ namespace DesktopGalleonReborn
                     float muzzleX =
                         shipPosition.X +
                         (forwardX * longitudinalFactors[cannonIndex]) +
-                        (outward_X * sideOffset);
+                        (outwardX * sideOffset);
 
                     float muzzleY =
                         shipPosition.Y +
                         (forwardY * longitudinalFactors[cannonIndex]) +
-                        (outward_Y * sideOffset) +
+                        (outwardY * sideOffset) +
                         tubeLift;
 
                     float velocityX =
-                        (initialForwardX * tubeForwardOffset) +
+                        (initialDirectionX * launchSpeed) +
                         (forwardX * forwardLaunchComponents[cannonIndex]) +
                         (shipVelocity.X * 0.25f);
 
                     float velocityY =
-                        (initialForwardY * tubeForwardOffset) +
+                        (initialDirectionY * launchSpeed) +
                         (forwardY * forwardLaunchComponents[cannonIndex]) +
                         (shipVelocity.Y * 0.25f);
 
@@ -1563,23 +1553,20 @@ namespace DesktopGalleonReborn
                 presentMilliseconds);
         }
 
-        private void BlitEnemyShipDirect(int battleLeft, int battleTop)
+        private void BlitEnemyShipDirect(int windowLeft, int windowTop)
         {
             if (dibBits == IntPtr.Zero)
             {
                 return;
             }
 
-            Stopwatch totalClock = Stopwatch.StartNew();
-            Stopwatch stageClock = Stopwatch.StartNew();
             Bitmap sourceBitmap = enemyShip.GetCurrentScaledShipBitmap();
-            double sourceMilliseconds = stageClock.Elapsed.TotalMilliseconds;
             PointF shipPosition = enemyShip.Position;
 
             int destinationX = (int)Math.Round(
-                shipPosition.X - sourceBitmap.Width / 2f - battleLeft);
+                shipPosition.X - sourceBitmap.Width / 2f - windowLeft);
             int destinationY = (int)Math.Round(
-                shipPosition.Y - sourceBitmap.Height / 2f - battleTop);
+                shipPosition.Y - sourceBitmap.Height / 2f - windowTop);
 
             Rectangle sourceRectangle = new Rectangle(
                 0,
@@ -1591,7 +1578,6 @@ namespace DesktopGalleonReborn
 
             try
             {
-                stageClock = Stopwatch.StartNew();
                 // Locking as Format32bppPArgb yields premultiplied BGRA rows. That is the layout
                 // the DIB holds and that UpdateLayeredWindow expects with AC_SRC_ALPHA, so rows
                 // can be copied with no per-pixel conversion.
@@ -1599,7 +1585,6 @@ namespace DesktopGalleonReborn
                     sourceRectangle,
                     ImageLockMode.ReadOnly,
                     PixelFormat.Format32bppPArgb);
-                double lockMilliseconds = stageClock.Elapsed.TotalMilliseconds;
 
                 const int bytesPerPixel = 4;
 
@@ -1651,7 +1636,6 @@ namespace DesktopGalleonReborn
                 int destinationStride = renderSurfaceWidth * bytesPerPixel;
                 int bytesPerCopiedRow = sourceWidth * bytesPerPixel;
 
-                stageClock = Stopwatch.StartNew();
                 for (int rowIndex = 0; rowIndex < sourceHeight; rowIndex++)
                 {
                     int actualSourceRow = clippedSourceY + rowIndex;
@@ -1691,18 +1675,13 @@ namespace DesktopGalleonReborn
                         sourceRowPointer,
                         (nuint)bytesPerCopiedRow);
                 }
-                double copyMilliseconds = stageClock.Elapsed.TotalMilliseconds;
             }
             finally
             {
                 if (sourceData != null)
                 {
-                    stageClock = Stopwatch.StartNew();
                     sourceBitmap.UnlockBits(sourceData);
-                    double unlockMilliseconds = stageClock.Elapsed.TotalMilliseconds;
                 }
-
-                totalClock.Stop();
             }
         }
 
@@ -1724,12 +1703,10 @@ namespace DesktopGalleonReborn
 
             foreach (ShipHitEffect effect in shipHitEffects)
             {
-                float progress = effect.Progress;
-
                 // Progress is mapped to a frame and clamped, so a progress of exactly 1 shows the
                 // last frame rather than indexing past the end.
                 int frameIndex = Math.Clamp(
-                    (int)(progress * shipHitFrames.Length),
+                    (int)(effect.Progress * shipHitFrames.Length),
                     0,
                     shipHitFrames.Length - 1);
 
