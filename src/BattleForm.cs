@@ -105,7 +105,7 @@ public sealed class BattleForm : Form
     public int EndingPlayerLives => battleSession.PlayerLives;
     public int GoldEarned => battleSession.GoldEarned;
 
-    public BattleForm(Screen targetScreen, string islandName = "Port Royal", int battleNumber = 1, float startingPlayerHull = 100.0f, int startingPlayerLives = 3, bool freePlayMode = false)
+    public BattleForm(Screen targetScreen, string islandName = "Port Royal", int battleNumber = 1, float startingPlayerHull = BattleSession.MaximumHull, int startingPlayerLives = BattleSession.MaximumLives, bool freePlayMode = false)
     {
         this.targetScreen = targetScreen;
         this.islandName = islandName;
@@ -665,7 +665,7 @@ private void SpawnPowerUp(BattlePowerUpType type)
 
 private void ScheduleNextPowerUpDrop()
 {
-    float minimumInterval = freePlayMode ? 8.0f : MinimumPowerUpDropIntervalSeconds;
+    float minimumInterval = freePlayMode ? FreePlayMinimumPowerUpDropIntervalSeconds : MinimumPowerUpDropIntervalSeconds;
     float maximumInterval = freePlayMode ? FreePlayMaximumPowerUpDropIntervalSeconds : MaximumPowerUpDropIntervalSeconds;
 
     // Campaign drops fall between 12 and 26 s. Free-play drops fall between 8 and 16 s.
@@ -707,8 +707,7 @@ private void SpawnRandomPowerUpWave()
     // Each pickup draws its own type, so a wave can mix types or repeat one.
     for (int i = 0; i < amountToSpawn; i++)
     {
-        BattlePowerUpType powerUpType = GetRandomEligiblePowerUpType();
-        SpawnPowerUp(powerUpType);
+        SpawnPowerUp(GetRandomEligiblePowerUpType());
     }
 }
 
@@ -799,14 +798,14 @@ private void SpawnRandomPowerUpWave()
     private PointF GetRandomPowerUpSpawnPosition()
     {
     PointF playerPosition = playerShip.Position;
-    const float safePlayerDistance = 180.0f;
+    const float edgeMargin = 180.0f;
     const float pickupClusterDistance = 160.0f;
     const int maximumAttempts = 50;
 
-    float minimumX = safePlayerDistance;
-    float maximumX = Math.Max(minimumX, ClientSize.Width - safePlayerDistance);
-    float minimumY = safePlayerDistance;
-    float maximumY = Math.Max(minimumY, ClientSize.Height - safePlayerDistance);
+    float minimumX = edgeMargin;
+    float maximumX = Math.Max(minimumX, ClientSize.Width - edgeMargin);
+    float minimumY = edgeMargin;
+    float maximumY = Math.Max(minimumY, ClientSize.Height - edgeMargin);
 
     for (int attempt = 0; attempt < maximumAttempts; attempt++)
     {
@@ -1574,9 +1573,7 @@ private void PlayBarrelExplosion(PointF explosionPosition)
         }
 
         // A false result leaves the pickup on the field.
-        bool collected = CollectPowerUp(powerUp);
-
-        if (!collected)
+        if (!CollectPowerUp(powerUp))
         {
             continue;
         }
@@ -1614,7 +1611,7 @@ private void PlayBarrelExplosion(PointF explosionPosition)
             battleSession.AddTreasureGold();
             // Gold is added to the session's tally and also directly to the saved total by 300, so
             // it is kept even if the battle is later lost.
-            SaveGameManager.AddGold(300);
+            SaveGameManager.AddGold(BattleSession.TreasureGoldAmount);
             battleHud.SetDisplayedGold(SaveGameManager.TotalGold);
             battleHudOverlayForm?.RefreshHud();
             SoundManager.PlayGoldPickup();
@@ -1623,7 +1620,7 @@ private void PlayBarrelExplosion(PointF explosionPosition)
 
         case BattlePowerUpType.Life:
             // Lives cap at 3. At full lives, the pickup is still used up.
-            if (battleSession.PlayerLives < 3)
+            if (battleSession.PlayerLives < BattleSession.MaximumLives)
             {
                 battleSession.RestoreOneLife();
                 battleHud.SetDisplayedLives(battleSession.PlayerLives);
@@ -1879,13 +1876,13 @@ case BattlePowerUpType.FireCannons:
     private PointF GetRandomEnemySpawnPosition()
 {
     PointF playerPosition = playerShip.Position;
-    const float safePlayerDistance = 240.0f;
+    const float edgeMargin = 240.0f;
     const int maximumAttempts = 30;
 
-    float minimumX = safePlayerDistance;
-    float maximumX = Math.Max(minimumX, ClientSize.Width - safePlayerDistance);
-    float minimumY = safePlayerDistance;
-    float maximumY = Math.Max(minimumY, ClientSize.Height - safePlayerDistance);
+    float minimumX = edgeMargin;
+    float maximumX = Math.Max(minimumX, ClientSize.Width - edgeMargin);
+    float minimumY = edgeMargin;
+    float maximumY = Math.Max(minimumY, ClientSize.Height - edgeMargin);
 
     for (int i = 0; i < maximumAttempts; i++)
     {
@@ -1919,7 +1916,7 @@ case BattlePowerUpType.FireCannons:
         return;
     }
 
-    DamagePlayer(16.666666f);
+    DamagePlayer(BattleSession.StandardEnemyCannonDamage);
     battleShipOverlayForm?.PlayShipHitEffect(hitPosition);
 }
 
@@ -2465,7 +2462,7 @@ EnemyShip enemyShip = activeEnemy.Ship;
 
 private void OnTestPlayerDamageRequested()
 {
-    DamagePlayer(16.666666f);
+    DamagePlayer(BattleSession.StandardEnemyCannonDamage);
 }
 
     private void OnShipHudVisibilityRequested(bool visible)
@@ -3230,7 +3227,7 @@ private void ShowAndResumeObstacleOverlays()
     using QuitConfirmationForm saveQuitConfirmationForm = new QuitConfirmationForm(
         targetScreen,
         ownerForm: null,
-        allowRelaunch: false,
+        quitEntireApplication: false,
         message: "Would you like to save your battle?");
 
     DialogResult saveQuitResult = saveQuitConfirmationForm.ShowDialog(this);
@@ -3306,7 +3303,7 @@ private void ShowAndResumeObstacleOverlays()
     using (QuitConfirmationForm quitConfirmationForm = new QuitConfirmationForm(
         targetScreen,
         ownerForm: null,
-        allowRelaunch: false,
+        quitEntireApplication: false,
         message: "Sure you want to quit this battle?"))
     {
         DialogResult quitResult = quitConfirmationForm.ShowDialog(this);
@@ -3322,7 +3319,7 @@ private void ShowAndResumeObstacleOverlays()
             using QuitConfirmationForm saveQuitConfirmationForm = new QuitConfirmationForm(
                 targetScreen,
                 ownerForm: null,
-                allowRelaunch: false,
+                quitEntireApplication: false,
                 message: "Would you like to save your battle?");
 
             DialogResult saveQuitResult = saveQuitConfirmationForm.ShowDialog(this);

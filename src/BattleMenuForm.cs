@@ -1031,9 +1031,9 @@ public sealed class BattleMenuForm : Form
             using FreePlayResultsForm resultsForm =
                 new FreePlayResultsForm(targetScreen, goldEarned);
 
-            DialogResult resultsForward = resultsForm.ShowDialog(this);
+            DialogResult resultsDialogResult = resultsForm.ShowDialog(this);
 
-            if (resultsForward == DialogResult.OK)
+            if (resultsDialogResult == DialogResult.OK)
             {
                 continue;
             }

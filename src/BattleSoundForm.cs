@@ -214,7 +214,7 @@ namespace DesktopGalleonReborn
             float widthPercent,
             float heightPercent)
         {
-            float baseWidth = ClientSize.Width * xPercent;
+            float baseX = ClientSize.Width * xPercent;
             float baseY = ClientSize.Height * yPercent;
             float baseControlWidth = ClientSize.Width * widthPercent;
             float baseControlHeight = ClientSize.Height * heightPercent;
@@ -222,7 +222,7 @@ namespace DesktopGalleonReborn
             float elementHeight = baseControlHeight * ElementScale;
 
             return new RectangleF(
-                baseWidth - ((elementWidth - baseControlWidth) / 2.0f),
+                baseX - ((elementWidth - baseControlWidth) / 2.0f),
                 baseY - ((elementHeight - baseControlHeight) / 2.0f),
                 elementWidth,
                 elementHeight

@@ -19,7 +19,7 @@ namespace DesktopGalleonReborn
         /// </summary>
         private const float UiScale = 2.25f;
 
-        // Rough item/action-menu title recreation.
+        // Title placement.
         private const float TitleX = 124;
         private const float TitleY = 21;
         private const float TitleWidth = 128;
@@ -28,7 +28,7 @@ namespace DesktopGalleonReborn
         private const float CompassArrowWidth = 31;
         private const float CompassArrowHeight = 31;
 
-        // Rough item/action-menu button recreation.
+        // Button placement.
         private const float ButtonLeft = 134;
         private const float ButtonWidth = 118;
         private const float ButtonHeight = 20;

@@ -13,7 +13,7 @@ namespace DesktopGalleonReborn
     public class QuitConfirmationForm : Form
     {
         private Image messageWindow;
-        private Image closeButton;
+        private Image buttonImage;
         private Image skull;
 
         private Font messageFont;
@@ -33,8 +33,7 @@ namespace DesktopGalleonReborn
 
         /// <summary>
         /// Every layout number in this form is in unscaled units and goes through S or SR. At 2.75,
-        /// a 150-wide button becomes 413 pixels, because Math.Round(412.5) rounds to the even 412
-        /// and 412.5 is not exactly representable.
+        /// a 150-wide button becomes 412 pixels, because Math.Round(412.5) rounds to the even 412.
         /// </summary>
         private const float UiScale = 2.75f;
 
@@ -48,11 +47,11 @@ namespace DesktopGalleonReborn
         public QuitConfirmationForm(
             Screen screen,
             DesktopOverlayForm ownerForm = null,
-            bool allowRelaunch = true,
+            bool quitEntireApplication = true,
             string? message = null)
         {
             this.overlayForm = ownerForm;
-            this.quitEntireApplication = allowRelaunch;
+            this.quitEntireApplication = quitEntireApplication;
             // An empty or whitespace-only message falls back to the default prompt, so the dialog
             // never shows a blank body.
             this.confirmationMessage = string.IsNullOrWhiteSpace(message)
@@ -92,7 +91,7 @@ namespace DesktopGalleonReborn
             messageWindow = Image.FromFile(
                 Path.Combine(uiRoot, "MESSAGE-WINDOW.PNG"));
 
-            closeButton = Image.FromFile(
+            buttonImage = Image.FromFile(
                 Path.Combine(uiRoot, "BUTTON.PNG"));
 
             skull = Image.FromFile(
@@ -302,7 +301,7 @@ namespace DesktopGalleonReborn
                 confirmationMessage,
                 messageFont,
                 textBrush,
-                (RectangleF)SR(20, 75, 485, 125),
+                SR(20, 75, 485, 125),
                 format);
         }
 
@@ -313,7 +312,7 @@ namespace DesktopGalleonReborn
             bool hovering,
             StringFormat format)
         {
-            graphics.DrawImage(closeButton, rect);
+            graphics.DrawImage(buttonImage, rect);
 
             if (hovering)
                 DrawButtonHoverEffect(graphics, rect);
@@ -331,7 +330,7 @@ namespace DesktopGalleonReborn
                 text,
                 buttonFont,
                 brush,
-                (RectangleF)textRect,
+                textRect,
                 format);
         }
 
@@ -391,7 +390,7 @@ namespace DesktopGalleonReborn
                 buttonFont?.Dispose();
 
                 messageWindow?.Dispose();
-                closeButton?.Dispose();
+                buttonImage?.Dispose();
                 skull?.Dispose();
 
                 fonts.Dispose();
