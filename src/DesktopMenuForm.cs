@@ -314,21 +314,21 @@ namespace DesktopGalleonReborn
                 // until the text fits the rectangle minus S(4) of padding: 139 − 7 = 132 px. The
                 // loop stops once the size is no longer above 6, so the smallest size used can be
                 // 5.8 even if the text still does not fit.
-                var emphasisSize = goldFont.Size;
-                while (emphasisSize > 6f)
+                var goldFontSize = goldFont.Size;
+                while (goldFontSize > 6f)
                 {
                     // A temporary font is created for each measurement and disposed right away, so
                     // the loop leaks no GDI handles.
-                    using (Font measuringFont = new Font(goldFont.FontFamily, emphasisSize, goldFont.Style))
+                    using (Font measuringFont = new Font(goldFont.FontFamily, goldFontSize, goldFont.Style))
                     {
                         var measured = g.MeasureString(goldText, measuringFont);
                         if (measured.Width <= goldRect.Width - S(4))
                             break;
                     }
-                    emphasisSize -= 0.5f;
+                    goldFontSize -= 0.5f;
                 }
 
-                using (Font fittedGoldFont = new Font(goldFont.FontFamily, emphasisSize, goldFont.Style))
+                using (Font fittedGoldFont = new Font(goldFont.FontFamily, goldFontSize, goldFont.Style))
                 {
                     g.DrawString(
                         goldText,

@@ -851,11 +851,11 @@ public class DesktopOverlayForm : Form
                 float headingRadians =
                     (heading - 90f) * (MathF.PI / 180f);
 
-                float portX =
+                float starboardX =
                     -MathF.Sin(headingRadians);
 
                 fireSide =
-                    portX >= 0f
+                    starboardX >= 0f
                         ? 1f
                         : -1f;
             }
@@ -1225,14 +1225,14 @@ public class DesktopOverlayForm : Form
     {
         // Any heading change above 0.01 degrees this tick, including changes from autopilot and
         // the idle rock excluded, keeps the tacking loop running.
-        float headingBefore = NormalizeAngle(heading - previousHeading);
+        float headingChange = NormalizeAngle(heading - previousHeading);
 
-        if (headingBefore > 180f)
+        if (headingChange > 180f)
         {
-            headingBefore -= 360f;
+            headingChange -= 360f;
         }
 
-        bool headingIsChanging = MathF.Abs(headingBefore) > 0.01f;
+        bool headingIsChanging = MathF.Abs(headingChange) > 0.01f;
 
         bool shouldTackingSoundPlay = desktopGameplaySuspended ? false
             : (anchorState == AnchorState.Raised
@@ -1542,8 +1542,8 @@ public class DesktopOverlayForm : Form
 
         // The canvas is 240 px larger than the scaled ship on each axis, giving 120 px of room per
         // side for the idle bob and the anchor sprite hanging below the hull.
-        int canvasWidth = (int)scaledShip.Width + 240;
-        int canvasHeight = (int)scaledShip.Height + 240;
+        int canvasWidth = (int)scaledShip.Width + OverlayPadding * 2;
+        int canvasHeight = (int)scaledShip.Height + OverlayPadding * 2;
 
         using var gameBitmap = new Bitmap(
             canvasWidth,
@@ -1558,7 +1558,7 @@ public class DesktopOverlayForm : Form
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
             g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-            // 1. Get the ship frame and recolor it
+            // Get the ship frame and recolor it
             using Bitmap recoloredShip = ShipImageHelper.RecolorGreenSails(
                 currentShip);
 
@@ -1567,11 +1567,11 @@ public class DesktopOverlayForm : Form
 
 
             float bobOffset = GetIdleBobOffset();
-            // 2. Calculate coordinates ONCE, outside the if/else blocks
+            // Calculate coordinates ONCE, outside the if/else blocks
             float shipDrawX = (canvasWidth / 2f) - (scaledShip.Width / 2f);
             float shipDrawY = (canvasHeight / 2f) - (scaledShip.Height / 2f) + bobOffset;
 
-            // 3. Draw Anchor FIRST (so it stays visually underneath the ship)
+            // Draw Anchor FIRST (so it stays visually underneath the ship)
             if (anchorState != AnchorState.Raised && anchorFrames.Length > 0)
             {
                 Image anchorImage = anchorFrames[anchorFrameIndex];
@@ -1604,7 +1604,7 @@ public class DesktopOverlayForm : Form
             }
 
 
-            // 4. Draw the final ship image ON TOP
+            // Draw the final ship image ON TOP
             g.DrawImage(
                 shipToDraw,
                 shipDrawX,
@@ -1760,11 +1760,11 @@ public class DesktopOverlayForm : Form
 
         // Rotating forward by 90 degrees gives the side vector; side then flips it to fire left
         // (-1) or right (+1).
-        float portX = -forwardY;
-        float portY = forwardX;
+        float starboardX = -forwardY;
+        float starboardY = forwardX;
 
-        float sideX = portX * side;
-        float sideY = portY * side;
+        float sideX = starboardX * side;
+        float sideY = starboardY * side;
 
         // The four guns sit at 28 and 9 px fore and aft of centre, with matching along-ship
         // velocities and small staggered outward speeds so the balls spread instead of landing in

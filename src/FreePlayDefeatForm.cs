@@ -29,7 +29,7 @@ public sealed class FreePlayDefeatForm : Form
 
     /// <summary>
     /// Both buttons share a row at y 182 and are 150 wide with a 20-unit gap; scaled, x 105 becomes
-    /// 289 and the width becomes 413 pixels.
+    /// 289 and the width becomes 412 pixels.
     /// </summary>
     private Rectangle BackToDesktopRect => SR(105, 182, 150, 34);
     private Rectangle TryAgainRect => SR(275, 182, 150, 34);
@@ -56,9 +56,9 @@ public sealed class FreePlayDefeatForm : Form
         buttonImage = Image.FromFile(Path.Combine(uiRoot, "BUTTON.PNG"));
 
         fonts.AddFontFile(Path.Combine(AppContext.BaseDirectory, "Assets", "Fonts", "CAPTKL__.TTF"));
-        FontFamily bitFamily = fonts.Families[0];
-        messageFont = new Font(bitFamily, 23.375f);
-        buttonFont = new Font(bitFamily, 22.55f);
+        FontFamily family = fonts.Families[0];
+        messageFont = new Font(family, 23.375f);
+        buttonFont = new Font(family, 22.55f);
 
         // The extra 120 in width and 95 in height leave room for the skull above the window and
         // the button row below its bottom edge.

@@ -54,10 +54,10 @@ public sealed class FreePlayIntroForm : Form
         buttonImage = Image.FromFile(Path.Combine(uiRoot, "BUTTON.PNG"));
 
         fonts.AddFontFile(Path.Combine(AppContext.BaseDirectory, "Assets", "Fonts", "CAPTKL__.TTF"));
-        FontFamily bitFamily = fonts.Families[0];
-        titleFont = new Font(bitFamily, 26.125f);
-        messageFont = new Font(bitFamily, 22.55f);
-        buttonFont = new Font(bitFamily, 24.75f);
+        FontFamily family = fonts.Families[0];
+        titleFont = new Font(family, 26.125f);
+        messageFont = new Font(family, 22.55f);
+        buttonFont = new Font(family, 24.75f);
 
         ClientSize = new Size(S(messageWindow.Width + 120), S(messageWindow.Height + 95));
         Location = new Point(

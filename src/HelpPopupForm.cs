@@ -427,9 +427,8 @@ public class HelpPopupForm : Form
                     180));
         // Relies on pickupIndex staying in range. Only the arrow handlers change it, and they wrap
         // it.
-        var image = pickupImages[pickupIndex];
         g.DrawImage(
-            image,
+            pickupImages[pickupIndex],
             SR(
                 230,
                 88,
@@ -523,7 +522,7 @@ public class HelpPopupForm : Form
                     120),
                 S(1));
 
-        using var text =
+        using var textBrush =
             new SolidBrush(
                 Color.FromArgb(
                     50,
@@ -543,7 +542,7 @@ public class HelpPopupForm : Form
         g.DrawString(
             "SPACEBAR",
             keyFont,
-            text,
+            textBrush,
             rect,
             format);
     }

@@ -229,7 +229,7 @@ public sealed class MapMessageForm : Form
         // line within the button.
         var useSmallButtonText = buttonText.Equals("Back to Desktop", StringComparison.OrdinalIgnoreCase);
         // NoWrap keeps the label on one line; longer labels are clipped rather than wrapped.
-        using var noSkewFormat = new StringFormat
+        using var noWrapFormat = new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center,
@@ -238,10 +238,10 @@ public sealed class MapMessageForm : Form
         if (useSmallButtonText)
         {
             using var smallButtonFont = new Font(closeFont.FontFamily, closeFont.Size * 0.85f, closeFont.Style, GraphicsUnit.Pixel);
-            e.Graphics.DrawString(buttonText, smallButtonFont, buttonBrush, closeTextRect, noSkewFormat);
+            e.Graphics.DrawString(buttonText, smallButtonFont, buttonBrush, closeTextRect, noWrapFormat);
             return;
         }
-        e.Graphics.DrawString(buttonText, closeFont, buttonBrush, closeTextRect, noSkewFormat);
+        e.Graphics.DrawString(buttonText, closeFont, buttonBrush, closeTextRect, noWrapFormat);
     }
 
     protected override void Dispose(bool disposing)

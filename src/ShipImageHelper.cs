@@ -157,7 +157,7 @@ result.SetPixel(x, y, recolored);
     // unlisted values map to near-white.
     Color targetColor = sailColor switch
     {
-        EnemySailColor.White => Color.FromArgb(245, 238, 205),
+        EnemySailColor.White => DefaultSail,
         EnemySailColor.Black => Color.FromArgb(5, 5, 5),
         EnemySailColor.Red => Color.FromArgb(190, 35, 35),
         _ => Color.FromArgb(245, 245, 245)
@@ -265,7 +265,7 @@ result.SetPixel(x, y, recolored);
             }
             else if (isGreenSail)
             {
-                // Parchemin / voile de flamme
+                // Parchment / flame-coloured sail
                 damaged = Color.FromArgb(
                     pixel.A,
                     255,
@@ -275,7 +275,7 @@ result.SetPixel(x, y, recolored);
             }
             else
             {
-                // Tout le reste : coque, mât, sabord...
+                // Everything else: hull, mast, gunports...
                 damaged = Color.FromArgb(
                     pixel.A,
                     255,

@@ -413,12 +413,12 @@ namespace DesktopGalleonReborn
 
             if (selected)
             {
-                using Pen res =
+                using Pen selectionPen =
                     new(Color.Wheat, 4);
 
                 // The selection frame sits 5 pixels outside the swatch on every side: 56+10 by
                 // 44+10.
-                g.DrawRectangle(res, x - 5, y - 5, 66, 54);
+                g.DrawRectangle(selectionPen, x - 5, y - 5, 66, 54);
             }
         }
 
