@@ -77,8 +77,8 @@ public sealed class BattleMenuForm : Form
 
     private string currentCampaignIslandName = "Port Royal";
     private int currentCampaignBattleNumber = 1;
-    private float currentCampaignStartingHull = 100f;
-    private int currentCampaignStartingLives = 3;
+    private float currentCampaignStartingHull = BattleSession.MaximumHull;
+    private int currentCampaignStartingLives = BattleSession.MaximumLives;
 
     private WindDirection windDirection;
 
@@ -986,8 +986,8 @@ public sealed class BattleMenuForm : Form
     /// </summary>
     private void BeginFreePlay()
     {
-        float startingHull = 100f;
-        int startingLives = 3;
+        float startingHull = BattleSession.MaximumHull;
+        int startingLives = BattleSession.MaximumLives;
 
         while (true)
         {
@@ -1011,8 +1011,8 @@ public sealed class BattleMenuForm : Form
 
             if (battleResult == DialogResult.Retry)
             {
-                startingHull = 100f;
-                startingLives = 3;
+                startingHull = BattleSession.MaximumHull;
+                startingLives = BattleSession.MaximumLives;
                 continue;
             }
 
@@ -1054,8 +1054,8 @@ public sealed class BattleMenuForm : Form
 
         currentCampaignIslandName = "Port Royal";
         currentCampaignBattleNumber = 1;
-        currentCampaignStartingHull = 100f;
-        currentCampaignStartingLives = 3;
+        currentCampaignStartingHull = BattleSession.MaximumHull;
+        currentCampaignStartingLives = BattleSession.MaximumLives;
 
         HideDesktopForBattlePopups();
 
@@ -1138,8 +1138,8 @@ public sealed class BattleMenuForm : Form
         int startingLives = currentCampaignStartingLives;
 
         // Reset the startup values so any future manual battle starts normally.
-        currentCampaignStartingHull = 100f;
-        currentCampaignStartingLives = 3;
+        currentCampaignStartingHull = BattleSession.MaximumHull;
+        currentCampaignStartingLives = BattleSession.MaximumLives;
 
         while (true)
         {
@@ -1162,8 +1162,8 @@ public sealed class BattleMenuForm : Form
             {
                 currentCampaignIslandName = "Port Royal";
                 currentCampaignBattleNumber = 1;
-                startingHull = 100f;
-                startingLives = 3;
+                startingHull = BattleSession.MaximumHull;
+                startingLives = BattleSession.MaximumLives;
 
                 CampaignProgress.Reset();
                 continue;

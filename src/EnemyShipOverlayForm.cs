@@ -93,7 +93,7 @@ namespace DesktopGalleonReborn
         private double maximumRenderPresentMilliseconds;
         private const int PerformanceReportIntervalMilliseconds = 1000;
 
-        // Window flags, all expanded to explicit numeric constants.
+        // Window flags.
         private const int WS_EX_LAYERED = 0x00080000;
         private const int WS_EX_TOOLWINDOW = 0x00000080;
 

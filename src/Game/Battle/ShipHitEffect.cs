@@ -26,7 +26,7 @@ public sealed class ShipHitEffect
     public PointF Position { get; }
 
     /// <summary>
-    /// Offset from the ship's rear sternOverlayObject along that object's own
+    /// Offset from the ship's rear stern overlay along that object's own
     /// local "out of the ship" axis.
     ///
     /// Positive values move the effect behind the boat. Negative values move it
@@ -35,7 +35,7 @@ public sealed class ShipHitEffect
     public float ForwardOffset { get; }
 
     /// <summary>
-    /// Offset from the ship's rear sternOverlayObject along that object's own
+    /// Offset from the ship's rear stern overlay along that object's own
     /// local "towards starboard" axis.
     ///
     /// Positive values move the effect towards the right side of the rotating
@@ -45,7 +45,7 @@ public sealed class ShipHitEffect
 
     /// <summary>
     /// True when this effect is attached to a ship's rotating stern overlay
-    /// object, meaning the owner should render it inside that sternOverlayObject.
+    /// object, meaning the owner should render it inside that stern overlay.
     /// </summary>
     public bool IsAttachedToShip { get; }
 
@@ -86,7 +86,7 @@ public sealed class ShipHitEffect
 
     /// <summary>
     /// Creates a ship-attached effect using the target ship's
-    /// sternOverlayObject as the coordinate origin.
+    /// stern overlay as the coordinate origin.
     /// </summary>
     public ShipHitEffect(float forwardOffset, float rightOffset, float scale)
     {

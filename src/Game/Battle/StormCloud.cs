@@ -7,7 +7,7 @@ namespace DesktopGalleonReborn.Game.Battle;
 /// <summary>
 /// Large storm cloud hazard.
 ///
-/// This version intentionally remains one static sprite.
+/// It is one static sprite.
 ///
 /// STORMCLOUD_SMALL.PNG is a mostly-transparent, pre-cropped asset. We use its
 /// native dimensions as the visual bounding box and scale it up once for battle
